@@ -1,0 +1,83 @@
+using System;
+using System.Diagnostics;
+using System.Diagnostics.Contracts;
+
+namespace Symerex.Desktop.ViewModels {
+    using Symerex.Desktop.Model;
+    using Symerex.Desktop.Resources.Strings;
+
+    /// <summary>
+    /// View model for the party screen; its window caption follows the party name and shows guest
+    /// mode when the party is read-only.
+    /// </summary>
+    public class PlayerViewModel: BaseViewModel {
+        PartyJoinViewModel _PartyJoinViewModel;
+        public PartyJoinViewModel PartyJoinViewModel {
+            get {
+                Contract.Ensures(Contract.Result<PartyJoinViewModel>() != null);
+                return _PartyJoinViewModel;
+            }
+            private set {
+                Contract.Requires<ArgumentNullException>(value != null);
+                SetProperty(ref _PartyJoinViewModel, value);
+            }
+        }
+
+        PlayerControlsViewModel _PlayerControlsViewModel;
+        public PlayerControlsViewModel PlayerControlsViewModel {
+            get {
+                Contract.Ensures(Contract.Result<PlayerControlsViewModel>() != null);
+                return _PlayerControlsViewModel;
+            }
+            private set {
+                Contract.Requires<ArgumentNullException>(value != null);
+                SetProperty(ref _PlayerControlsViewModel, value);
+            }
+        }
+
+        PlayerModel _Player;
+        public PlayerModel Player {
+            get {
+                Contract.Ensures(Contract.Result<PlayerModel>() != null);
+                return _Player;
+            }
+            private set {
+                Contract.Requires<ArgumentNullException>(value != null);
+                SetProperty(ref _Player, value);
+            }
+        }
+
+        public override FlyoutViewModel GetSettingsFlyout() {
+            // The contract is declared after the result is built; Code Contracts moves it to
+            // method exit regardless of where it is written in the body.
+            FlyoutViewModel result = new SettingsViewModel(new PartySettingsViewModel(Player));
+            Contract.Ensures(!IsSettingsFlyoutAvailable || Contract.Result<FlyoutViewModel>() != null);
+            return result;
+        }
+
+        /// <summary>
+        /// Appending null adds nothing, so a writable party named "Abc" gets the caption "Abc", and
+        /// a read-only one gets "Abc - " followed by the guest mode text.
+        /// </summary>
+        void SetWindowCaption() {
+            WindowCaption = Player.Party.Name
+                          + (Player.Party.IsReadOnly ? " - " + PlayerViewStrings.GuestMode : null);
+        }
+
+        void HandlePlayerPropertyChanged(object s, System.ComponentModel.PropertyChangedEventArgs e) {
+            // Only a "Name" change refreshes the caption; a change to the read-only flag alone
+            // leaves the guest suffix as it was.
+            if (e.PropertyName == "Name") {
+                SetWindowCaption();
+            }
+        }
+
+        [ContractInvariantMethod, DebuggerStepThrough]
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
+            Contract.Invariant(_PartyJoinViewModel != null);
+            Contract.Invariant(_Player != null);
+            Contract.Invariant(_PlayerControlsViewModel != null);
+        }
+    }
+}

@@ -1,0 +1,21 @@
+using System.Diagnostics.Contracts;
+using System.Threading;
+using System.Threading.Tasks;
+using Symerex.Annotations;
+
+namespace Symerex.Desktop.ViewModels {
+    /// <summary>
+    /// One settings page: reports whether its input is valid, saves it under a token, or throws
+    /// away unsaved edits.
+    /// </summary>
+    public abstract class SettingsContentViewModel : BaseViewModel {
+        [ContractInvariantMethod]
+        protected override void Object_Invariant() {
+            base.Object_Invariant();
+        }
+
+        public abstract bool IsValid { get; }
+        public abstract void Cancel();
+        public abstract Task SaveAsync(CancellationToken token);
+    }
+}

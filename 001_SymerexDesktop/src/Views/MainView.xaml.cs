@@ -1,0 +1,25 @@
+using System.Windows;
+using System.Windows.Controls;
+using System.Diagnostics.Contracts;
+using System.Diagnostics.CodeAnalysis;
+
+namespace Symerex.Desktop.Views
+{
+    using NLog;
+    using Core;
+
+    /// <summary>
+    /// Interaktionslogik für MainView.xaml
+    /// </summary>
+    public partial class MainView : UserControl
+    {
+        /// <summary>
+        /// Flyout visibility and the header link are driven entirely by the XAML triggers, so
+        /// nothing is wired here.
+        /// </summary>
+        public MainView()
+        {
+            this.InitializeComponent();
+        }
+    }
+}
