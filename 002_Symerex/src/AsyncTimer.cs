@@ -26,6 +26,22 @@ namespace Symerex
             Contract.Requires<ArgumentOutOfRangeException>(periodMs >= 0L);
         }
 
+        public AsyncTimer(Func<CancellationToken, Task> callback, int dueTimeMs, int periodMs, CancellationToken token)
+            : this(callback, TimeSpan.FromMilliseconds(dueTimeMs), TimeSpan.FromMilliseconds(periodMs), token)
+        {
+            Contract.Requires<ArgumentNullException>(callback != null);
+            Contract.Requires<ArgumentOutOfRangeException>(dueTimeMs >= 0);
+            Contract.Requires<ArgumentOutOfRangeException>(periodMs >= 0);
+        }
+
+        public AsyncTimer(Func<CancellationToken, Task> callback, long dueTimeMs, long periodMs, CancellationToken token)
+            : this(callback, TimeSpan.FromMilliseconds(dueTimeMs), TimeSpan.FromMilliseconds(periodMs), token)
+        {
+            Contract.Requires<ArgumentNullException>(callback != null);
+            Contract.Requires<ArgumentOutOfRangeException>(dueTimeMs >= 0L);
+            Contract.Requires<ArgumentOutOfRangeException>(periodMs >= 0L);
+        }
+
         public AsyncTimer(Func<CancellationToken, Task> callback, TimeSpan dueTime, TimeSpan period, CancellationToken token)
         {
             Contract.Requires<ArgumentNullException>(callback != null);

@@ -19,6 +19,14 @@ namespace Symerex.Core
 
         private string[] _Tracks;
 
+        public Blacklist(ISymerexApi api, string partyId, RestBlacklist restBlacklist)
+        {
+            Api = api;
+            PartyId = partyId;
+            Artists = restBlacklist?.Artists ?? new string[0];
+            Tracks = restBlacklist?.Tracks ?? new string[0];
+        }
+
         public string[] Artists
         {
             get

@@ -14,6 +14,10 @@ namespace Symerex.Core {
     public abstract class Entity {
         Logger _Log;
 
+        protected Entity() {
+            Log = LogManager.GetLogger(GetType().FullName);
+        }
+
         [JsonIgnore]
         [IgnoreDataMember]
         public Logger Log {

@@ -420,6 +420,32 @@ namespace Symerex.Core
         private TrackQueue _Queue;
         private string _SpotifyUser;
 
+        Party(ISymerexApi api, RestParty restParty, TrackQueue queue)
+            : this(api, restParty, queue, false)
+        {
+        }
+
+        Party(ISymerexApi api, RestParty restParty, TrackQueue queue, bool isReadOnly)
+        {
+            Contract.Requires<ArgumentNullException>(api != null);
+            Contract.Requires<ArgumentNullException>(restParty != null);
+            Contract.Requires<ArgumentNullException>(queue != null);
+
+            IsReadOnly = isReadOnly;
+            AdminPassword = isReadOnly ? null : restParty.AdminPassword;
+            Api = api;
+            Id = restParty.Id;
+            Queue = queue;
+            Name = restParty.Name;
+            CountryCode = restParty.CountryCode;
+            DateCreated = restParty.DateCreated;
+            MaximumTrackLength = restParty.MaximumTrackLength;
+            PublicId = restParty.PublicPartyId;
+            SpotifyUser = restParty.SpotifyUser;
+            Blacklist = new Blacklist(api, Id, restParty.Blacklist);
+            SetProperty(ref _FallbackPlaylist, new Playlist(Id, restParty.FallbackPlaylist), nameof(FallbackPlaylist));
+        }
+
         /// <summary>
         /// Gets the admin password associated with the party.
         /// <para />

@@ -14,6 +14,14 @@ namespace Symerex.Core {
         string _PlaylistName;
         Track[] _Tracks;
 
+        public Playlist(string partyId, RestPlaylist restPlaylist) {
+            PartyId = partyId;
+            Link = restPlaylist?.Link;
+            Owner = restPlaylist?.Owner;
+            PlaylistName = restPlaylist?.Name;
+            Tracks = restPlaylist?.Tracks?.Select(t => new Track(t)).ToArray() ?? new Track[0];
+        }
+
         #region Properties
 
         public string Link {

@@ -15,6 +15,28 @@ namespace Symerex.Core {
         string _TrackName;
         int _Votes;
 
+        public Track(RestTrack restTrack) {
+            Contract.Requires<ArgumentNullException>(restTrack != null);
+
+            DateAdded = restTrack.DateAdded ?? default(DateTime);
+            DatePlayed = restTrack.DatePlayed ?? default(DateTime);
+            IsFromFallbackPlaylist = restTrack.IsFromFallbackPlaylist;
+            SpotifyId = LinkBuilder.LinkToId(restTrack.SpotifyId);
+            TrackName = restTrack.Name;
+            Votes = restTrack.Votes;
+        }
+
+        public Track(Track track) {
+            Contract.Requires<ArgumentNullException>(track != null);
+
+            DateAdded = track.DateAdded;
+            DatePlayed = track.DatePlayed;
+            IsFromFallbackPlaylist = track.IsFromFallbackPlaylist;
+            SpotifyId = track.SpotifyId;
+            TrackName = track.TrackName;
+            Votes = track.Votes;
+        }
+
         /// <summary>
         ///     Date the track got added to the queue.
         /// </summary>
@@ -246,7 +268,7 @@ namespace Symerex.Core {
         /// without ':', and a vote count that is never negative.
         /// </summary>
         [ContractInvariantMethod]
-        protected override void ObjectInvariant() {
+        protected override void __ObjectInvariant() {
             Contract.Invariant(!string.IsNullOrWhiteSpace(_TrackName));
             Contract.Invariant(!string.IsNullOrWhiteSpace(_SpotifyId));
             Contract.Invariant(!_SpotifyId.Contains(':'));

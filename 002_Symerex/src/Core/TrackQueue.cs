@@ -150,9 +150,9 @@ namespace Symerex.Core
         }
 
         [ContractInvariantMethod]
-        protected override void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
-            base.ObjectInvariant();
+            base.__ObjectInvariant();
 
             Contract.Invariant(IsReadOnly || !string.IsNullOrWhiteSpace(adminPassword));
             Contract.Invariant(_Api != null);

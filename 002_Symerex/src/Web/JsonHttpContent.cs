@@ -35,6 +35,11 @@ namespace Symerex.Web
             NullValueHandling = NullValueHandling.Ignore
         };
 
+        public JsonHttpContent(object content)
+            : this(content, utf8NoBom, SymerexJsonSettings)
+        {
+        }
+
         public JsonHttpContent(object content, Encoding encoding, JsonSerializerSettings settings)
         {
             if (content == null)

@@ -56,8 +56,9 @@ namespace Symerex.Web
         {
             // A null limit reads back as Timeout.InfiniteTimeSpan; 300 reads back as 5 minutes.
             get { return MaxTrackLength == null ? Timeout.InfiniteTimeSpan : TimeSpan.FromSeconds(MaxTrackLength.Value); }
-            // The cast truncates toward zero, so 90.7 seconds is stored as 90.
-            set { MaxTrackLength = (int)value.TotalSeconds; }
+            // Timeout.InfiniteTimeSpan is stored as no limit. The cast truncates toward zero, so
+            // 90.7 seconds is stored as 90.
+            set { MaxTrackLength = value == Timeout.InfiniteTimeSpan ? (int?)null : (int)value.TotalSeconds; }
         }
 
         [JsonProperty]
@@ -245,6 +246,38 @@ namespace Symerex.Web
             }
         }
 
+        public LiveApi(ISymerexApi api, string partyId, string adminPassword)
+        {
+            Contract.Requires<ArgumentNullException>(api != null);
+            Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(partyId));
+
+            this.Api = api;
+            this.PartyId = partyId;
+            this.adminPassword = adminPassword;
+            this.ConnectionState = ConnectionState.Pending;
+            this.Endpoint = new Uri(api.Endpoint, "/");
+
+            this.httpClient = new HttpClient { BaseAddress = api.Endpoint };
+            if (!this.IsReadOnly)
+                this.httpClient.DefaultRequestHeaders.Add("Admin-Password", adminPassword);
+
+            var query = new System.Collections.Generic.Dictionary<string, string> { { "partyId", partyId } };
+            if (!this.IsReadOnly)
+                query.Add("adminPassword", adminPassword);
+            // Each live connection gets its own manager, so every party keeps its own query.
+            this.socket = IO.Socket(this.Endpoint.ToString(), new IO.Options { ForceNew = true, Query = query });
+            this.socket.On(Socket.EVENT_CONNECT, this.OnConnect);
+            this.socket.On(Socket.EVENT_RECONNECT, this.OnReconnect);
+            this.socket.On(Socket.EVENT_CONNECT_ERROR, this.OnConnectionError);
+            this.socket.On(Socket.EVENT_DISCONNECT, this.OnDisconnect);
+            this.socket.On("playlistChange", this.OnPlaylistChange);
+            this.socket.On("play", this.OnPlay);
+            this.socket.On("pause", this.OnPause);
+            this.socket.On("skip", this.OnSkip);
+            this.socket.On("nextTrack", this.OnNextTrack);
+            this.socket.On("changeVolume", this.OnChangeVolume);
+        }
+
         ~LiveApi()
         {
             this.Dispose(false);
@@ -349,15 +382,15 @@ namespace Symerex.Web
         }
 
         /// <summary>
-        /// An unexpected disconnect marks the state Lost and reconnects at once; after Dispose,
-        /// isClosing stops this.
+        /// An unexpected disconnect marks the state Lost; the socket's manager reconnects by
+        /// itself, and a second connect of our own would stop it. After Dispose, isClosing stops
+        /// this.
         /// </summary>
         private void OnDisconnect(object err)
         {
             if (!this.isClosing)
             {
                 this.ConnectionState = ConnectionState.Lost;
-                this.socket.Connect();
             }
         }
 

@@ -20,6 +20,12 @@ namespace Symerex.Web
     {
         private double _Volume;
 
+        public ChangeVolumeQueueEventReceivedArgs(double volume)
+            : base(QueueOperation.ChangeVolume)
+        {
+            this.Volume = volume;
+        }
+
         public double Volume
         {
             get

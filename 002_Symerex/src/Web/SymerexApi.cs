@@ -32,6 +32,23 @@ namespace Symerex.Web
             }
         }
 
+        public SymerexApi()
+            : this(Constants.ApiBaseUri)
+        {
+        }
+
+        /// <summary>
+        /// Talks to the party server whose API root (ending in "api/") is given.
+        /// </summary>
+        public SymerexApi(Uri apiRoot)
+        {
+            Contract.Requires<ArgumentNullException>(apiRoot != null);
+
+            Endpoint = apiRoot;
+            httpClient = new HttpClient { BaseAddress = apiRoot };
+            utf8NoBom = new UTF8Encoding(false);
+        }
+
         ~SymerexApi()
         {
             Dispose(false);
@@ -213,7 +230,7 @@ namespace Symerex.Web
             playlist != null && playlist.Tracks != null && !string.IsNullOrWhiteSpace(playlist.Link) && !string.IsNullOrWhiteSpace(playlist.Name) && !string.IsNullOrWhiteSpace(playlist.Owner);
 
         [ContractInvariantMethod]
-        protected override void Invariants()
+        protected override void __ObjectInvariant()
         {
         }
     }
