@@ -31,6 +31,14 @@ namespace Symerex.Desktop.Messaging
             :this(message, level, null)
         { }
 
+        /// <summary>
+        /// An exception is shown as an error with its own text. A null exception gives a message
+        /// that is null as well.
+        /// </summary>
+        public ShowUserMessageMessage(Exception ex)
+            : this(ex != null ? ex.Message : null, UserMessageLevel.Error)
+        { }
+
         public ShowUserMessageMessage(string message, UserMessageLevel level, Action callback)
             : this()
         {
