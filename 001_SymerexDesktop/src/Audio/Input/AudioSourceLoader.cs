@@ -50,7 +50,7 @@ namespace Symerex.Desktop.Audio.Input {
             // ToList creates every source up front, so the enumerator is not tied to the array
             // that Dispose swaps out.
             var sources = importObjects.ToList();
-            var _ = sources.GetEnumerator();
+            IEnumerator<AudioSource> _ = sources.GetEnumerator();
 
             Contract.Ensures(_ != null);
             return _;
