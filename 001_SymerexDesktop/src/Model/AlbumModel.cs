@@ -92,6 +92,23 @@ namespace Symerex.Desktop.Model
             }
         }
 
+        /// <summary>
+        ///     Initializes a new instance of the <see cref="AlbumModel"/> class for the album of the given track and
+        ///     starts loading the album's name and cover.
+        /// </summary>
+        /// <param name="session">The session the album is loaded with.</param>
+        /// <param name="trackSpotifyId">The Spotify ID of a track on the album.</param>
+        public AlbumModel(Session session, string trackSpotifyId)
+            : base(session)
+        {
+            Contract.Requires<ArgumentNullException>(session != null);
+            Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(trackSpotifyId));
+
+            this.TrackSpotifyId = trackSpotifyId;
+
+            this.LoadAlbumNameAsync();
+            this.LoadCoverAsync();
+        }
 
         /// <summary>
         ///     Serves as a hash function for a <see cref="AlbumModel"/> object.
@@ -213,7 +230,7 @@ namespace Symerex.Desktop.Model
         #region Invariants
 
         [ContractInvariantMethod]
-        protected new void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
             // The track ID must always be set, because every load builds its link from it.
             Contract.Invariant(!string.IsNullOrWhiteSpace(this._TrackSpotifyId));

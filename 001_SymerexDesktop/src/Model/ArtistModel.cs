@@ -153,6 +153,22 @@ namespace Symerex.Desktop.Model
             httpClient.DefaultRequestHeaders.Add("User-Agent", $"{assembly.Name} {assembly.Version}");
         }
 
+        /// <summary>
+        /// Starts loading the name of the given track's artists. Fanart is loaded only when
+        /// <see cref="LoadFanartsAsync"/> is called.
+        /// </summary>
+        public ArtistModel(Session session, string trackSpotifyId)
+            : base(session)
+        {
+            Contract.Requires<ArgumentNullException>(session != null);
+            Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(trackSpotifyId));
+
+            this.FanartImages = new ObservableCollection<string>();
+            this.TrackSpotifyId = trackSpotifyId;
+
+            this.LoadArtistNameAsync();
+        }
+
         public override int GetHashCode()
         {
             // Combines the session hash and the track id hash with a fixed prime. The constant
@@ -208,7 +224,7 @@ namespace Symerex.Desktop.Model
 
                                     try
                                     {
-                                        fanartResponse = await httpClient.GetAsync(string.Format(FanartTvArtistQueryFormatString, musicBrainzId, Resources.FanartTvApplicationKey));
+                                        fanartResponse = await httpClient.GetAsync(string.Format(FanartTvArtistQueryFormatString, musicBrainzId, Properties.Resources.FanartTvApplicationKey));
 
                                         if (fanartResponse.IsSuccessStatusCode)
                                         {
@@ -476,7 +492,7 @@ namespace Symerex.Desktop.Model
         }
 
         [ContractInvariantMethod]
-        void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
             // FanartImages must never be null for bindings, the track id must be set, and the
             // random index must never be negative.

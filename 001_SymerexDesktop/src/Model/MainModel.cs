@@ -76,13 +76,36 @@ namespace Symerex.Desktop.Model
         }
 
         /// <summary>
+        /// Initializes a new instance of the <see cref="MainModel"/> class on the process's
+        /// streaming session, waiting until that session has been created.
+        /// </summary>
+        public MainModel()
+            : this(Spotify.Task.Result)
+        {
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="MainModel"/> class on the given streaming
+        /// session.
+        /// </summary>
+        /// <param name="session">The streaming session the parties are played with.</param>
+        public MainModel(Session session)
+            : base(session)
+        {
+            Contract.Requires<ArgumentNullException>(session != null);
+
+            this.SymerexApi = new SymerexApi();
+            this.LoginModel = new LoginModel(session);
+        }
+
+        /// <summary>
         /// The API client and login model must never be null once the object is built, while the
         /// player is null whenever no party is open.
         /// </summary>
         [ContractInvariantMethod]
-        protected new void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
-            base.ObjectInvariant();
+            base.__ObjectInvariant();
             Contract.Invariant(this._SymerexApi != null);
             Contract.Invariant(this._LoginModel != null);
         }

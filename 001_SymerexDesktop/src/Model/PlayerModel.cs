@@ -18,6 +18,7 @@ using System.Security;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Threading;
+using Playlist = SpotiFire.Playlist;
 using Track = Symerex.Core.Track;
 
 namespace Symerex.Desktop.Model
@@ -117,7 +118,7 @@ namespace Symerex.Desktop.Model
         public Party Party
         {
             // The contracts make Party and Queue non-null for the whole lifetime, as
-            // ObjectInvariant also states.
+            // __ObjectInvariant also states.
             get { Contract.Ensures(Contract.Result<Party>() != null); return _Party; }
             private set { Contract.Requires<ArgumentNullException>(value != null); SetProperty(ref _Party, value); }
         }
@@ -156,6 +157,41 @@ namespace Symerex.Desktop.Model
                 audioOut.Volume = value;
                 RaisePropertyChanged(nameof(Volume));
             }
+        }
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PlayerModel"/> class that plays the queue
+        /// of the given party through the given session.
+        /// </summary>
+        /// <param name="party">The party whose queue is played.</param>
+        /// <param name="session">The streaming session that plays the tracks.</param>
+        public PlayerModel(Party party, Session session)
+            : base(session)
+        {
+            Contract.Requires<ArgumentNullException>(party != null);
+            Contract.Requires<ArgumentNullException>(session != null);
+
+            audioOut = new AudioOutputManager();
+            Party = party;
+            // The local queue starts empty; the first load below fills it and starts playback.
+            Queue = new SmartObservableCollection<TrackModel>();
+            UserPlaylistContainer = session.PlaylistContainer;
+
+            Party.Queue.CollectionChanged += OnQueueChanged;
+            Party.Queue.ConnectionLost += OnQueueConnectionLost;
+            Party.Queue.ConnectionRestored += OnQueueConnectionRestored;
+            Party.Queue.QueueEventReceived += OnQueueEventReceived;
+
+            Session.GetAudioBufferStats += OnGetAudioBufferStats;
+            Session.LogMessage += OnSessionLogMessage;
+            Session.MusicDelivered += OnMusicDelivery;
+            Session.PlayTokenLost += OnPlayTokenLost;
+            Session.StreamingError += OnStreamingError;
+
+            // Started after the output and the queue exist, since its first tick runs at once.
+            playProgressLoop = new AsyncTimer(UpdatePlayProgressAsync, 250, CancellationToken.None);
+
+            LoadQueueAsync(Party.Queue);
         }
 
         /// <summary>
@@ -903,7 +939,7 @@ namespace Symerex.Desktop.Model
         }
 
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
             Contract.Invariant(audioOut != null);
             Contract.Invariant(_Party != null);

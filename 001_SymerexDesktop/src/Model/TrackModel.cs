@@ -140,6 +140,24 @@ namespace Symerex.Desktop.Model
         }
 
         /// <summary>
+        /// Wraps the given core track for the given player and starts loading its album, artist
+        /// and duration.
+        /// </summary>
+        public TrackModel(PlayerModel player, Symerex.Core.Track track)
+            : base(track)
+        {
+            Contract.Requires<ArgumentNullException>(player != null);
+            Contract.Requires<ArgumentNullException>(track != null);
+
+            Player = player;
+            Album = new AlbumModel(player.Session, SpotifyId);
+            Artist = new ArtistModel(player.Session, SpotifyId);
+            RemoveCommand = new RelayCommand(RemoveTrackFromPlayer, ThePlayerIsNotReadOnly);
+
+            LoadDurationAsync(player.Session, SpotifyLink).ContinueWith(GetTrackDurationFromTask);
+        }
+
+        /// <summary>
         /// The hash mixes in playback state, so it changes as the track plays. An instance whose
         /// playback state can still change should not be used as a key in a hashed collection.
         /// </summary>
@@ -259,12 +277,12 @@ namespace Symerex.Desktop.Model
             {
                 // Each failure goes out twice: once as a notice shown to the user and once as an
                 // error message.
-                BaseModel.DefaultMessenger.Send
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send
                 (
-                    new Messaging.ShowUserMessageMessage(ex)
+                    new Messaging.ShowUserMessageMessage(ex.Message, UserMessageLevel.Error)
                 );
 
-                BaseModel.DefaultMessenger.Send(new Messaging.ErrorMessage(ex));
+                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new Messaging.ErrorMessage(ex));
             }
         }
 
@@ -283,7 +301,7 @@ namespace Symerex.Desktop.Model
 
 
         [ContractInvariantMethod]
-        protected override void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
             Contract.Invariant(_Album != null);
             Contract.Invariant(_Artist != null);

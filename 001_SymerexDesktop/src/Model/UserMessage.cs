@@ -6,6 +6,32 @@ namespace Symerex.Desktop.Model
 {
     public partial class UserMessage : ObservableObject, ICloneable, IEquatable<UserMessage>
     {
+        /// <summary>
+        /// A message without a duration is shown for this long.
+        /// </summary>
+        static readonly TimeSpan DefaultDuration = TimeSpan.FromSeconds(5);
+
+        public UserMessage(string message, UserMessageLevel level)
+            : this(message, level, null)
+        {
+        }
+
+        /// <summary>
+        /// Gives the message the <see cref="DefaultDuration"/>.
+        /// </summary>
+        public UserMessage(string message, UserMessageLevel level, Action callback)
+            : this(message, level, callback, DefaultDuration)
+        {
+        }
+
+        public UserMessage(string message, UserMessageLevel level, Action callback, TimeSpan duration)
+        {
+            this.Message = message;
+            this.Level = level;
+            this.Callback = callback;
+            this.Duration = duration;
+        }
+
         public Action Callback
         {
             get { return this._Callback; }
