@@ -55,6 +55,19 @@ namespace Symerex.Desktop.ViewModels {
             set { SetProperty(ref _SpotifyCacheDirectory, value); }
         }
 
+        /// <summary>
+        /// Starts from the values currently saved in the settings.
+        /// </summary>
+        public ApplicationSettingsViewModel(MainModel mainModel) {
+            Contract.Requires<ArgumentNullException>(mainModel != null);
+
+            this.mainModel = mainModel;
+            lock (Settings.Default) {
+                SpotifyCacheDirectory = Settings.Default.SpotifyCacheDirectory;
+                DoFadeOutControlsOnMouseNotOver = Settings.Default.DoFadeOutControlsOnMouseOver;
+            }
+        }
+
         public override void Cancel() { }
 
         public override Task SaveAsync(CancellationToken token) => Task.Run(() => {
@@ -72,8 +85,8 @@ namespace Symerex.Desktop.ViewModels {
         }, token);
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void ObjectInvariant() {
-            base.ObjectInvariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
         }
     }
 }

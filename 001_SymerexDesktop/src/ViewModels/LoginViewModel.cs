@@ -29,6 +29,30 @@ namespace Symerex.Desktop.ViewModels
 
         public event EventHandler LoggedIn;
 
+        /// <summary>
+        /// Logs in through the main model's login model; the update check starts at once and is
+        /// not awaited.
+        /// </summary>
+        public LoginViewModel(MainModel mainModel)
+        {
+            Contract.Requires<ArgumentNullException>(mainModel != null);
+
+            this.mainModel = mainModel;
+            busyIndicator = new BusyIndicator();
+            LoginModel = mainModel.LoginModel;
+
+            LoginCommand = new RelayCommand<PasswordBox>(
+                _LoginCommand_ExecuteFromPasswordBox,
+                _LoginCommand_CanExecuteFromPasswordBox);
+            CreateSpotifyAccountCommand = new RelayCommand(OpenCreateSpotifyAccountWebsite);
+            busyIndicator.OnBusyChanged += (s, isBusy) => RaiseLoginCanExecuteChanged(isBusy);
+            busyIndicator.OnBusyChanged += (s, isBusy) => RaiseCreateSpotifyAccountCanExecuteChanged(isBusy);
+
+            IsSettingsFlyoutAvailable = true;
+
+            CheckForUpdates();
+        }
+
         public RelayCommand CreateSpotifyAccountCommand
         {
             get
@@ -288,8 +312,9 @@ namespace Symerex.Desktop.ViewModels
         }
 
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
+            base.__ObjectInvariant();
             Contract.Invariant(_LoginCommand != null);
             Contract.Invariant(_LoginModel != null);
             Contract.Invariant(_CreateSpotifyAccountCommand != null);

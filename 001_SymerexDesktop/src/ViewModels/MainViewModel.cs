@@ -124,6 +124,28 @@ namespace Symerex.Desktop.ViewModels {
             }
         }
 
+        /// <summary>
+        /// Starts on the login page over a new <see cref="MainModel"/> and tries the saved login.
+        /// </summary>
+        public MainViewModel() {
+            flyoutLock = new object();
+            UserMessages = new ObservableCollection<UserMessage>();
+            MainModel = new MainModel();
+
+            HideFlyoutCommand = new RelayCommand(HideFlyout, HandleHideFlyoutCommandCanExecute);
+            OpenSettingsCommand = new RelayCommand(ToggleSettings, CanOpenSettings);
+            ToggleFullscreenCommand = new RelayCommand(ToggleFullscreen);
+
+            Messenger.Register<ChangeViewModelMessage>(this, HandleMessage);
+            Messenger.Register<FullscreenStateChangedMessage>(this, HandleMessage);
+            Messenger.Register<ShowFlyoutMessage>(this, HandleMessage);
+            Messenger.Register<ShowUserMessageMessage>(this, HandleMessage);
+
+            var loginViewModel = new LoginViewModel(MainModel);
+            CurrentViewModel = loginViewModel;
+            loginViewModel.TryLogin();
+        }
+
         ~MainViewModel() {
             Dispose(false);
         }
@@ -284,8 +306,8 @@ namespace Symerex.Desktop.ViewModels {
         void HandleMessage(ShowUserMessageMessage m) => ShowMessage(m);
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void ObjectInvariant() {
-            base.ObjectInvariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(_HideFlyoutCommand != null);
             Contract.Invariant(_MainModel != null);
             Contract.Invariant(_OpenSettingsCommand != null);

@@ -14,6 +14,15 @@ namespace Symerex.Desktop.ViewModels
         private string _PartyId;
         private int _PublicPartyId;
 
+        public PartyJoinViewModel(string partyId, int publicPartyId)
+        {
+            Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(partyId));
+
+            PartyId = partyId;
+            PublicPartyId = publicPartyId;
+            OpenShareFlyoutCommand = new RelayCommand(OpenShareFlyoutAsync);
+        }
+
         public RelayCommand OpenShareFlyoutCommand
         {
             get
@@ -65,8 +74,9 @@ namespace Symerex.Desktop.ViewModels
         /// constraint, so zero is allowed.
         /// </summary>
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
+            base.__ObjectInvariant();
             Contract.Invariant(_OpenShareFlyoutCommand != null);
             Contract.Invariant(!string.IsNullOrWhiteSpace(_PartyId));
         }

@@ -28,6 +28,26 @@ namespace Symerex.Desktop.ViewModels
         private PlaylistViewModel _StarredTracks;
         private readonly SmartObservableCollection<PlaylistViewModel> _UserPlaylists;
 
+        /// <summary>
+        /// Starts from the party's and the player's current values; the user's playlists load in
+        /// the background and the returned task is not awaited.
+        /// </summary>
+        public PartySettingsViewModel(PlayerModel player)
+        {
+            Contract.Requires<ArgumentNullException>(player != null);
+
+            this.Player = player;
+            this.previousPartyName = player.Party.Name;
+            this.previousDoCreateFallbackPlaylistFromParty = player.CreatePlaylistFromParty;
+            this.previousFallbackPlaylist = player.Party.FallbackPlaylist;
+            this.DoCreatePlaylistFromHistory = player.CreatePlaylistFromParty;
+
+            this._UserPlaylists = new SmartObservableCollection<PlaylistViewModel>();
+            this._UserPlaylists.CollectionChanged += this.Playlists_CollectionChanged;
+
+            this.LoadUserPlaylistsAsync();
+        }
+
         public bool DoLogout
         {
             get => this._DoLogout;

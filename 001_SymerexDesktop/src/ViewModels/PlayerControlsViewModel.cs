@@ -67,6 +67,20 @@ namespace Symerex.Desktop.ViewModels {
             }
         }
 
+        public PlayerControlsViewModel(PlayerModel player) {
+            Contract.Requires<ArgumentNullException>(player != null);
+
+            Player = player;
+            busyIndicator = new BusyIndicator();
+
+            PlayPauseCommand = new RelayCommand(HandlePlayPauseCommand, IsPlayPauseCommandEnabled);
+            SkipTrackCommand = new RelayCommand(HandleSkipTrackCommand, IsSkipCommandEnabled);
+            busyIndicator.Add(PlayPauseCommand);
+            busyIndicator.Add(SkipTrackCommand);
+
+            player.Queue.CollectionChanged += HandleQueueCollectionChanged;
+        }
+
         void HandlePlayPauseCommand() {
             // The busy block stays open for the whole call, so the commands report disabled until
             // it ends; a failure is shown to the user instead of being rethrown.
@@ -114,8 +128,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void ObjectInvariant() {
-            base.ObjectInvariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(_Player != null);
             Contract.Invariant(_PlayPauseCommand != null);
             Contract.Invariant(_SkipTrackCommand != null);

@@ -47,6 +47,22 @@ namespace Symerex.Desktop.ViewModels {
             }
         }
 
+        /// <summary>
+        /// The caption follows the party's name from here on; the party's settings are offered as
+        /// the settings flyout.
+        /// </summary>
+        public PlayerViewModel(PlayerModel player) {
+            Contract.Requires<ArgumentNullException>(player != null);
+
+            Player = player;
+            PartyJoinViewModel = new PartyJoinViewModel(player.Party.Id, player.Party.PublicId);
+            PlayerControlsViewModel = new PlayerControlsViewModel(player);
+            IsSettingsFlyoutAvailable = true;
+
+            SetWindowCaption();
+            player.Party.PropertyChanged += HandlePlayerPropertyChanged;
+        }
+
         public override FlyoutViewModel GetSettingsFlyout() {
             // The contract is declared after the result is built; Code Contracts moves it to
             // method exit regardless of where it is written in the body.
@@ -73,8 +89,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void ObjectInvariant() {
-            base.ObjectInvariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(_PartyJoinViewModel != null);
             Contract.Invariant(_Player != null);
             Contract.Invariant(_PlayerControlsViewModel != null);

@@ -14,9 +14,23 @@ namespace Symerex.Desktop.ViewModels {
         private Playlist _Playlist;
         private TimeSpan _TotalDuration;
 
+        /// <summary>
+        /// The total duration is summed once from the playlist's tracks as they are now.
+        /// </summary>
+        public PlaylistViewModel(Playlist playlist) {
+            Contract.Requires<ArgumentNullException>(playlist != null);
+
+            Playlist = playlist;
+            var totalDuration = TimeSpan.Zero;
+            foreach (var track in playlist.Tracks) {
+                totalDuration += track.Duration;
+            }
+            TotalDuration = totalDuration;
+        }
+
         [ContractInvariantMethod]
-        protected override void Object_Invariant() {
-            base.Object_Invariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(_Playlist != null);
         }
 

@@ -10,8 +10,8 @@ namespace Symerex.Desktop.ViewModels {
     /// </summary>
     public abstract class SettingsContentViewModel : BaseViewModel {
         [ContractInvariantMethod]
-        protected override void Object_Invariant() {
-            base.Object_Invariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
         }
 
         public abstract bool IsValid { get; }

@@ -27,9 +27,22 @@ namespace Symerex.Desktop.ViewModels {
         /// </summary>
         private bool hasSaved;
 
+        public SettingsViewModel(SettingsContentViewModel content) {
+            Contract.Requires<ArgumentNullException>(content != null);
+
+            Content = content;
+            onShowCts = new CancellationTokenSource();
+            BusyIndicator = new BusyIndicator();
+
+            ApplyChangesCommand = new RelayCommand(ApplyChangesInvoked, CanApplyChangesInvoke);
+            CancelCommand = new RelayCommand(Cancel, CanCloseFlyout);
+            BusyIndicator.Add(ApplyChangesCommand);
+            BusyIndicator.Add(CancelCommand);
+        }
+
         [ContractInvariantMethod]
-        protected override void Object_Invariant() {
-            base.Object_Invariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(_ApplyChangesCommand != null);
             Contract.Invariant(_CancelCommand != null);
             Contract.Invariant(_Content != null);

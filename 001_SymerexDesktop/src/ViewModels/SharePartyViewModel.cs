@@ -38,9 +38,25 @@ namespace Symerex.Desktop.ViewModels {
         private RelayCommand _ShareOnVKCommand;
         private int _PublicPartyId;
 
+        public SharePartyViewModel(string partyId, int publicPartyId) {
+            Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(partyId));
+
+            PartyId = partyId;
+            PublicPartyId = publicPartyId;
+            onShowCts = new CancellationTokenSource();
+
+            CloseFlyoutCommand = new RelayCommand(CloseFlyoutInvoked);
+            PrintPageCommand = new RelayCommand(PrintSharingPage);
+            SaveQrToFileCommand = new RelayCommand<Control>(SaveQrToFileInvoked);
+            ShareOnFacebookCommand = new RelayCommand(ShareOnFacebookInvoked);
+            ShareOnGooglePlusCommand = new RelayCommand(ShareOnGooglePlusInvoked);
+            ShareOnTwitterCommand = new RelayCommand(ShareOnTwitterInvoked);
+            ShareOnVKCommand = new RelayCommand(ShareOnVKInvoked);
+        }
+
         [ContractInvariantMethod]
-        protected override void Object_Invariant() {
-            base.Object_Invariant();
+        protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(!string.IsNullOrWhiteSpace(_PartyId));
             Contract.Invariant(_PrintPageCommand != null);
             Contract.Invariant(_SaveQrToFileCommand != null);

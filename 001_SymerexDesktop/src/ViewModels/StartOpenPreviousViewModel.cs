@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
+using Symerex.Annotations;
 using Symerex.Collections;
 using Symerex.Core;
 using Newtonsoft.Json;
@@ -27,6 +28,29 @@ namespace Symerex.Desktop.ViewModels {
         private static readonly Regex PartyIdRegex = new Regex("([a-fA-F0-9]{24}|[0-9]{1,6})", RegexOptions.Compiled);
         private readonly BusyIndicator busyIndicator;
         private readonly Task<IEnumerable<RestParty>> loadPreviousPartiesTask;
+
+        /// <summary>
+        /// The saved parties are read in the background; the open-last command is re-queried once
+        /// they are loaded.
+        /// </summary>
+        public StartOpenPreviousViewModel(MainModel mainModel)
+        {
+            Contract.Requires<ArgumentNullException>(mainModel != null);
+
+            MainModel = mainModel;
+            busyIndicator = new BusyIndicator();
+
+            GoBackCommand = new RelayCommand(GoBack);
+            OpenPartyIdCommand = new RelayCommand(ExecuteOpenPartyId, CanExecuteOpenPartyId);
+            OpenLastPartyCommand = new RelayCommand(ExecuteOpenLastParty, CanExecuteOpenLastParty);
+            busyIndicator.Add(OpenPartyIdCommand);
+            busyIndicator.Add(OpenLastPartyCommand);
+
+            IsSettingsFlyoutAvailable = true;
+
+            loadPreviousPartiesTask = Task.Run(() => LoadPreviousParties());
+            loadPreviousPartiesTask.ContinueWith(OnPreviousPartiesLoaded);
+        }
 
         private RelayCommand _GoBackCommand;
         [NotNull]
@@ -277,8 +301,9 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
+            base.__ObjectInvariant();
             Contract.Invariant(_MainModel != null);
             Contract.Invariant(_OpenLastPartyCommand != null);
         }

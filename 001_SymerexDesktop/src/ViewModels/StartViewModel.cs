@@ -18,6 +18,21 @@ namespace Symerex.Desktop.ViewModels
 
         private readonly BusyIndicator busyIndicator;
 
+        public StartViewModel(MainModel mainModel)
+        {
+            Contract.Requires<ArgumentNullException>(mainModel != null);
+
+            MainModel = mainModel;
+            busyIndicator = new BusyIndicator();
+
+            CreatePartyCommand = new RelayCommand(CreateParty, CreateParty_CanExecute);
+            OpenPreviousPartyCommand = new RelayCommand(OpenPreviousPartyAsync, OpenPreviousParty_CanExecute);
+            busyIndicator.Add(CreatePartyCommand);
+            busyIndicator.Add(OpenPreviousPartyCommand);
+
+            IsSettingsFlyoutAvailable = true;
+        }
+
         public RelayCommand CreatePartyCommand
         {
             get
@@ -131,8 +146,9 @@ namespace Symerex.Desktop.ViewModels
         /// public member returns.
         /// </summary>
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        protected override void __ObjectInvariant()
         {
+            base.__ObjectInvariant();
             Contract.Invariant(_CreatePartyCommand != null);
             Contract.Invariant(_MainModel != null);
             Contract.Invariant(_OpenPreviousPartyCommand != null);
