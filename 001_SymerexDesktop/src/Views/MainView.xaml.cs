@@ -7,6 +7,7 @@ namespace Symerex.Desktop.Views
 {
     using NLog;
     using Core;
+    using Model;
 
     /// <summary>
     /// Interaktionslogik für MainView.xaml
@@ -20,6 +21,14 @@ namespace Symerex.Desktop.Views
         public MainView()
         {
             this.InitializeComponent();
+        }
+
+        /// <summary>
+        /// Runs the dismissed message's callback.
+        /// </summary>
+        private void DismissMessage_Click(object sender, RoutedEventArgs e)
+        {
+            ((UserMessage)((FrameworkElement)sender).DataContext).InvokeCallback();
         }
     }
 }
