@@ -95,7 +95,7 @@ namespace Symerex.Desktop.Model
             Contract.Requires<ArgumentNullException>(session != null);
 
             this.SymerexApi = new SymerexApi();
-            this.LoginModel = new LoginModel(session);
+            this.LoginModel = new LoginModel();
         }
 
         /// <summary>

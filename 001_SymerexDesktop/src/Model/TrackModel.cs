@@ -277,12 +277,12 @@ namespace Symerex.Desktop.Model
             {
                 // Each failure goes out twice: once as a notice shown to the user and once as an
                 // error message.
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send
+                BaseModel.DefaultMessenger.Send
                 (
-                    new Messaging.ShowUserMessageMessage(ex.Message, UserMessageLevel.Error)
+                    new Messaging.ShowUserMessageMessage(ex)
                 );
 
-                GalaSoft.MvvmLight.Messaging.Messenger.Default.Send(new Messaging.ErrorMessage(ex));
+                BaseModel.DefaultMessenger.Send(new Messaging.ErrorMessage(ex));
             }
         }
 

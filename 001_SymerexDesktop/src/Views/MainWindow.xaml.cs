@@ -20,7 +20,7 @@ namespace Symerex.Desktop.Views
         {
             this.InitializeComponent();
 
-            this.mainViewModel = new MainViewModel(new MainModel());
+            this.mainViewModel = new MainViewModel();
             this.DataContext = this.mainViewModel;
 
             Messenger.Default.Register<ToggleFullscreenMessage>(this, this.HandleToggleFullscreen);
