@@ -50,22 +50,10 @@ namespace System.Diagnostics.Contracts
 
         public static T Result<T>() => default(T);
 
-        public static T OldValue<T>(T value) => default(T);
-
-        public static T ValueAtReturn<T>(out T value)
-        {
-            value = default(T);
-            return value;
-        }
-
-        public static bool ForAll<T>(Collections.Generic.IEnumerable<T> collection, Predicate<T> predicate) => true;
-
-        public static bool Exists<T>(Collections.Generic.IEnumerable<T> collection, Predicate<T> predicate) => true;
-
         static Exception Create<TException>(string message) where TException : Exception
         {
             string text = message ?? "Precondition failed.";
-            // ArgumentException and its subclasses take (paramName, message) in a different order.
+            // These two take the parameter name first and the message second.
             if (typeof(TException) == typeof(ArgumentNullException) || typeof(TException) == typeof(ArgumentOutOfRangeException))
                 return (Exception) Activator.CreateInstance(typeof(TException), null, text);
             try

@@ -73,10 +73,14 @@ namespace Symerex.Tests
         public async Task AsyncTimerWaitsItsDueTimeTicksAndStops()
         {
             int ticks = 0;
-            var timer = new AsyncTimer(t => { Interlocked.Increment(ref ticks); throw new InvalidOperationException(); }, 200, 20, CancellationToken.None);
-            await Task.Delay(100);
-            Assert.Equal(0, ticks);
+            long firstTickMs = -1;
+            var watch = System.Diagnostics.Stopwatch.StartNew();
+            var timer = new AsyncTimer(t => {
+                if (Interlocked.Increment(ref ticks) == 1) firstTickMs = watch.ElapsedMilliseconds;
+                throw new InvalidOperationException();
+            }, 200, 20, CancellationToken.None);
             await StubServer.WaitFor(() => ticks >= 3);
+            Assert.True(firstTickMs >= 180, $"first tick after {firstTickMs} ms");
 
             await timer.Stop();
             var stopped = ticks;
