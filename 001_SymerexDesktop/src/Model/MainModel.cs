@@ -94,7 +94,10 @@ namespace Symerex.Desktop.Model
         {
             Contract.Requires<ArgumentNullException>(session != null);
 
-            this.SymerexApi = new SymerexApi();
+            lock (Properties.Settings.Default)
+            {
+                this.SymerexApi = new SymerexApi(new Uri(Properties.Settings.Default.SymerexApiBaseUrl));
+            }
             this.LoginModel = new LoginModel();
         }
 
@@ -207,7 +210,7 @@ namespace Symerex.Desktop.Model
             // the network.
             token.ThrowIfCancellationRequested();
             this.Log.Info(() => $"Loading and opening party {partyId}.");
-            var party = await Party.OpenAsync(partyId, adminPassword, token);
+            var party = await Party.OpenAsync(partyId, adminPassword, this.SymerexApi, token);
             // OpenParty then runs on the continuation, so the login check happens only after the
             // party has been fetched.
             this.OpenParty(party);
@@ -239,7 +242,7 @@ namespace Symerex.Desktop.Model
             // ID.
             token.ThrowIfCancellationRequested();
             this.Log.Info(() => $"Loading and opening party {publicPartyId}.");
-            var party = await Party.OpenAsync(publicPartyId, adminPassword, token);
+            var party = await Party.OpenAsync(publicPartyId, adminPassword, this.SymerexApi, token);
             this.OpenParty(party);
         }
 
@@ -265,7 +268,7 @@ namespace Symerex.Desktop.Model
 
             token.ThrowIfCancellationRequested();
             this.Log.Info(() => $"Loading and opening read-only party {partyId}.");
-            var party = await Party.OpenReadOnlyAsync(partyId, token);
+            var party = await Party.OpenReadOnlyAsync(partyId, this.SymerexApi, token);
             this.OpenParty(party);
         }
 
@@ -289,7 +292,7 @@ namespace Symerex.Desktop.Model
             // without admin rights.
             token.ThrowIfCancellationRequested();
             this.Log.Info(() => $"Loading and opening read-only party {publicPartyId}.");
-            var party = await Party.OpenReadOnlyAsync(publicPartyId, token);
+            var party = await Party.OpenReadOnlyAsync(publicPartyId, this.SymerexApi, token);
             this.OpenParty(party);
         }
 
@@ -334,7 +337,7 @@ namespace Symerex.Desktop.Model
                 CountryCode = session.UserCountry,
                 Name = MainModelStrings.DefaultPartyName,
                 SpotifyUser = session.UserName
-            }, token);
+            }, this.SymerexApi, token);
             this.OpenParty(party);
         }
 

@@ -16,6 +16,17 @@ namespace Symerex.Desktop.Properties
         }
 
         /// <summary>
+        /// The party server's API root that every party call goes to. Set in the program's
+        /// .exe.config.
+        /// </summary>
+        [ApplicationScopedSetting]
+        [DefaultSettingValue("http://party-host.example/api/")]
+        public string SymerexApiBaseUrl
+        {
+            get { return (string)this[nameof(SymerexApiBaseUrl)]; }
+        }
+
+        /// <summary>
         /// The parties opened before, as a JSON array of parties.
         /// </summary>
         [UserScopedSetting]

@@ -223,11 +223,11 @@ namespace Symerex.Desktop.ViewModels {
                     // A whitespace-only saved password opens the party read-only.
                     if (!string.IsNullOrWhiteSpace(lastPreviousParty.AdminPassword))
                     {
-                        MainModel.OpenParty(await Party.OpenAsync(lastPreviousParty, ct));
+                        MainModel.OpenParty(await Party.OpenAsync(lastPreviousParty, MainModel.SymerexApi, ct));
                     }
                     else
                     {
-                        MainModel.OpenParty(await Party.OpenReadOnlyAsync(lastPreviousParty, ct));
+                        MainModel.OpenParty(await Party.OpenReadOnlyAsync(lastPreviousParty, MainModel.SymerexApi, ct));
                     }
 
                     NavigateTo(new PlayerViewModel(MainModel.Player));
