@@ -51,7 +51,8 @@ namespace Symerex
             // An already-cancelled token throws here, before any loop is started.
             token.ThrowIfCancellationRequested();
             this.callback = callback;
-            cancelCt = CancellationTokenSource.CreateLinkedTokenSource(cancelCts.Token, token).Token;
+            linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancelCts.Token, token);
+            cancelCt = linkedCts.Token;
             this.dueTime = dueTime;
             Period = period;
             // The loop starts inside the constructor, so a callback may run before the constructor
@@ -71,6 +72,8 @@ namespace Symerex
         private readonly Func<CancellationToken, Task> callback;
         private readonly CancellationToken cancelCt;
         private readonly CancellationTokenSource cancelCts;
+        private readonly CancellationTokenSource linkedCts;
+        private readonly AsyncLocal<bool> isInLoop = new AsyncLocal<bool>();
         private readonly TimeSpan dueTime;
         private readonly Task loop;
 
@@ -126,10 +129,18 @@ namespace Symerex
         {
             try
             {
-                // Stop().Wait blocks until the loop ends, including any running callback. The
-                // finalizer calls this too.
-                Stop().Wait();
+                // Stop().Wait blocks until the loop ends, including any running callback, except
+                // in the loop's own callback, which would wait for itself. The finalizer calls
+                // this too.
+                var stopped = Stop();
+                if (!isInLoop.Value)
+                    stopped.Wait();
                 IsRunning = false;
+                if (disposing)
+                {
+                    linkedCts.Dispose();
+                    cancelCts.Dispose();
+                }
             }
             finally
             {
@@ -139,6 +150,7 @@ namespace Symerex
 
         private async Task Loop()
         {
+            isInLoop.Value = true;
             cancelCt.ThrowIfCancellationRequested();
             if (dueTime > TimeSpan.Zero)
                 await Task.Delay(dueTime, cancelCt).ConfigureAwait(false);
