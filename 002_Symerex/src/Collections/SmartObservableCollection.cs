@@ -50,8 +50,8 @@ namespace Symerex.Collections {
 
             var removed = new List<T>();
 
-            // This iterates over a snapshot because Items is modified inside the loop. A Remove
-            // event is raised even when nothing matched.
+            // This iterates over a snapshot because Items is modified inside the loop. One Reset
+            // is raised even when nothing matched, since list views take no multi-item Remove.
             foreach (var item in Items.ToArray()) {
                 if (predicate(item) && Items.Remove(item))
                     removed.Add(item);
@@ -60,7 +60,7 @@ namespace Symerex.Collections {
             OnPropertyChanged(new PropertyChangedEventArgs("Count"));
             OnPropertyChanged(new PropertyChangedEventArgs("Item[]"));
             OnCollectionChanged(
-                new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Remove, removed));
+                new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Reset));
             return removed;
         }
 
