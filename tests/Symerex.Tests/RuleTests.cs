@@ -66,7 +66,7 @@ namespace Symerex.Tests
             collection.ReplaceAll(new[] { 9 });
 
             Assert.Equal(new[] { 9 }, collection);
-            Assert.Equal(new[] { NotifyCollectionChangedAction.Reset, NotifyCollectionChangedAction.Remove, NotifyCollectionChangedAction.Reset }, actions);
+            Assert.Equal(new[] { NotifyCollectionChangedAction.Reset, NotifyCollectionChangedAction.Reset, NotifyCollectionChangedAction.Reset }, actions);
         }
 
         [Fact]
@@ -87,6 +87,12 @@ namespace Symerex.Tests
             await Task.Delay(100);
             Assert.Equal(stopped, ticks);
             Assert.Throws<OperationCanceledException>(() => new AsyncTimer(t => Task.CompletedTask, 10L, new CancellationToken(true)));
+
+            // A callback that disposes its own timer returns instead of waiting for itself.
+            AsyncTimer self = null;
+            var disposed = new TaskCompletionSource<bool>();
+            self = new AsyncTimer(t => { self.Dispose(); disposed.TrySetResult(true); return Task.CompletedTask; }, 100, 10, CancellationToken.None);
+            Assert.Same(disposed.Task, await Task.WhenAny(disposed.Task, Task.Delay(5000)));
         }
 
         [Fact]
