@@ -269,6 +269,7 @@ namespace Symerex.Core {
         /// </summary>
         [ContractInvariantMethod]
         protected override void __ObjectInvariant() {
+            base.__ObjectInvariant();
             Contract.Invariant(!string.IsNullOrWhiteSpace(_TrackName));
             Contract.Invariant(!string.IsNullOrWhiteSpace(_SpotifyId));
             Contract.Invariant(!_SpotifyId.Contains(':'));

@@ -116,7 +116,7 @@ namespace Symerex.Core
             get
             {
                 Track result;
-                lock (queue)
+                lock (queueLock)
                 {
                     result = queue[index];
                 }
