@@ -143,7 +143,17 @@ namespace Symerex.Core
             // After this await completes, both tasks have finished successfully, so reading Result
             // below neither blocks nor throws. If either task fails or is cancelled, the exception
             // surfaces here and no Party is built.
-            await Task.WhenAll(restPartyTask, trackQueueTask).ConfigureAwait(false);
+            try
+            {
+                await Task.WhenAll(restPartyTask, trackQueueTask).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A queue that opened belongs to no party, so it is closed here.
+                if (trackQueueTask.Status == TaskStatus.RanToCompletion)
+                    trackQueueTask.Result.Dispose();
+                throw;
+            }
             var restParty = restPartyTask.Result;
             // This overwrites whatever password the fetched object holds, so the Party built below
             // carries the caller's password. The non-read-only invariant requires that password to
@@ -309,7 +319,17 @@ namespace Symerex.Core
             // request needs the result of the other.
             var restParty = api.GetPartyAsync(partyId, token);
             var queue = TrackQueue.OpenReadOnlyAsync(partyId, api, token);
-            await Task.WhenAll(restParty, queue).ConfigureAwait(false);
+            try
+            {
+                await Task.WhenAll(restParty, queue).ConfigureAwait(false);
+            }
+            catch
+            {
+                // A queue that opened belongs to no party, so it is closed here.
+                if (queue.Status == TaskStatus.RanToCompletion)
+                    queue.Result.Dispose();
+                throw;
+            }
             // The final true marks the party read-only. That is what lets it exist without an
             // admin password.
             return new Party(api, restParty.Result, queue.Result, true);

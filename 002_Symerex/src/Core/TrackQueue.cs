@@ -413,7 +413,17 @@ namespace Symerex.Core
             ISymerexApi apiInstance = api;
             ILiveApi liveApi = api.CreateLiveConnection(partyId, adminPassword);
 
-            RestTrack[] apiTracks = await api.GetQueueAsync(partyId, token).ConfigureAwait(false);
+            RestTrack[] apiTracks;
+            try
+            {
+                apiTracks = await api.GetQueueAsync(partyId, token).ConfigureAwait(false);
+            }
+            catch
+            {
+                // No queue will own the live connection, so it is closed here.
+                liveApi.Dispose();
+                throw;
+            }
             IEnumerable<Track> tracks = apiTracks.Select(restTrack => new Track(restTrack));
             TrackQueue result = new TrackQueue(apiInstance, liveApi, tracks, partyId, adminPassword, false);
             return result;
@@ -453,7 +463,17 @@ namespace Symerex.Core
             ISymerexApi apiInstance = api;
             ILiveApi liveApi = api.CreateReadOnlyLiveConnection(partyId);
 
-            RestTrack[] apiTracks = await api.GetQueueAsync(partyId, token).ConfigureAwait(false);
+            RestTrack[] apiTracks;
+            try
+            {
+                apiTracks = await api.GetQueueAsync(partyId, token).ConfigureAwait(false);
+            }
+            catch
+            {
+                // No queue will own the live connection, so it is closed here.
+                liveApi.Dispose();
+                throw;
+            }
             IEnumerable<Track> tracks = apiTracks.Select(restTrack => new Track(restTrack));
             TrackQueue result = new TrackQueue(apiInstance, liveApi, tracks, partyId, null, true);
             return result;

@@ -294,8 +294,10 @@ namespace Symerex.Web
 
             // Posts with no body; a non-success status throws HttpRequestException from
             // EnsureSuccessStatusCode.
-            HttpResponseMessage response = await this.httpClient.PostAsync($"parties/{this.PartyId}/queue/nextTrack", null, token).ConfigureAwait(false);
-            response.EnsureSuccessStatusCode();
+            using (HttpResponseMessage response = await this.httpClient.PostAsync($"parties/{this.PartyId}/queue/nextTrack", null, token).ConfigureAwait(false))
+            {
+                response.EnsureSuccessStatusCode();
+            }
         }
 
         /// <summary>
@@ -323,8 +325,11 @@ namespace Symerex.Web
         {
             try
             {
-                RestTrack[] queue = await this.Api.GetQueueAsync(this.PartyId, new CancellationTokenSource(TimeSpan.FromSeconds(15)).Token).ConfigureAwait(false);
-                this.Raise(this.QueueChanged, new QueueChangedEventArgs(queue));
+                using (var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
+                {
+                    RestTrack[] queue = await this.Api.GetQueueAsync(this.PartyId, timeout.Token).ConfigureAwait(false);
+                    this.Raise(this.QueueChanged, new QueueChangedEventArgs(queue));
+                }
             }
             catch (HttpRequestException ex)
             {
@@ -448,7 +453,7 @@ namespace Symerex.Web
                     Log.Warn(() => string.Format("Queue Event 'ChangeVolume' received, but the new value ({0}) was not between 0.0 and 1.0.", newVolume));
                 }
             }
-            catch (InvalidCastException ex)
+            catch (Exception ex) when (ex is InvalidCastException || ex is JsonReaderException || ex is FormatException)
             {
                 Log.Warn(string.Format("Queue Event 'ChangeVolume' received, but the data ({0}) was not a floating point number.", data), ex);
             }
