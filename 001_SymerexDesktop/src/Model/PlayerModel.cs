@@ -196,7 +196,7 @@ namespace Symerex.Desktop.Model
 
         /// <summary>
         /// Finalizes this instance.
-        /// Revokes the connection to the queue.
+        /// Only Dispose revokes the connection to the queue.
         /// </summary>
         ~PlayerModel()
         {
@@ -296,9 +296,9 @@ namespace Symerex.Desktop.Model
                                         // loaded in the session before the new one is loaded.
                                         s.PlayerPause();
                                         s.PlayerUnload();
-                                        // Blocks until the track is loaded; a load failure reaches
-                                        // the catch only if it is a SpotifyException itself.
-                                        s.PlayerLoad(track.Result);
+                                        // Blocks until the track is loaded; a load failure is
+                                        // thrown unwrapped, so a SpotifyException reaches the catch.
+                                        s.PlayerLoad(track.GetAwaiter().GetResult());
                                         s.PlayerPlay();
 
                                         audioOut.Play();
@@ -487,9 +487,9 @@ namespace Symerex.Desktop.Model
         [SecurityCritical, HandleProcessCorruptedStateExceptions]
         protected virtual void Dispose(bool disposing)
         {
-            // CompareExchange makes disposal run at most once, even when Dispose and the finalizer
-            // race or Dispose is called twice.
-            if (Interlocked.CompareExchange(ref isDisposed, 1, 0) == 0)
+            // CompareExchange makes disposal run at most once, even when Dispose is called twice.
+            // The finalizer touches no managed object, since those may be finalized already.
+            if (disposing && Interlocked.CompareExchange(ref isDisposed, 1, 0) == 0)
             {
                 try
                 {
@@ -577,8 +577,8 @@ namespace Symerex.Desktop.Model
             GCSettings.LargeObjectHeapCompactionMode = GCLargeObjectHeapCompactionMode.CompactOnce;
 
             // Runs on the UI dispatcher because the queue is bound to the view; the async lock
-            // keeps it from overlapping PopAsync.
-            async void UpdateLocalQueue()
+            // keeps it from overlapping PopAsync. The returned task ends when the update has.
+            async Task UpdateLocalQueue()
             {
                 using (await queueOperationLock.LockAsync())
                 {
@@ -602,7 +602,7 @@ namespace Symerex.Desktop.Model
                 }
             }
 
-            return DispatcherHelper.RunAsync(UpdateLocalQueue).Task;
+            return DispatcherHelper.UIDispatcher.InvokeAsync(UpdateLocalQueue).Task.Unwrap();
         }
 
         void OnGetAudioBufferStats(object sender, AudioBufferStatsEventArgs e)
@@ -690,14 +690,14 @@ namespace Symerex.Desktop.Model
 
                 case QueueOperation.Skip:
                     // Read-only players cannot skip on the shared queue, so they only drop their
-                    // local head.
+                    // local head. A failed skip or pop is shown to the user rather than lost.
                     if (!IsReadOnly)
                     {
-                        SkipAsync();
+                        SkipAsync().ContinueWith(t => ShowMessage(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
                     }
                     else
                     {
-                        PopAsync(CancellationToken.None);
+                        PopAsync(CancellationToken.None).ContinueWith(t => ShowMessage(t.Exception.InnerException), TaskContinuationOptions.OnlyOnFaulted);
                     }
                     break;
             }
@@ -819,7 +819,7 @@ namespace Symerex.Desktop.Model
                         Queue[1].Artist.LoadFanartsAsync();
                     }
                 }
-            }, DispatcherPriority.Background, token).Task;
+            }, DispatcherPriority.Background, token).Task.Unwrap();
         }
 
         /// <summary>
@@ -919,8 +919,7 @@ namespace Symerex.Desktop.Model
                     "The track returned by the Spotify Link was null. This SHOULD NOT happen at runtime.");
             }
 
-            // CheckPost rethrows load faults on access to Result, wrapped in an
-            // AggregateException.
+            // CheckPost rethrows load faults as they are, not wrapped in an AggregateException.
             var t2 = track.LoadAsync()
                 .ContinueWith(CheckPost);
 
@@ -935,7 +934,7 @@ namespace Symerex.Desktop.Model
         private static SpotiFire.Track CheckPost(Task<SpotiFire.Track> task)
         {
             Contract.Ensures(Contract.Result<SpotiFire.Track>() != null);
-            return task.Result;
+            return task.GetAwaiter().GetResult();
         }
 
         [ContractInvariantMethod]
