@@ -44,9 +44,9 @@ namespace Symerex.Desktop.ViewModels {
         /// <remarks>Since this method is merely a Tell, to show the flyout, this call pretty much always succeeds. No exception is thrown if there is already a flyout being shown.</remarks>
         public void ShowFlyout(FlyoutViewModel flyout) {
             Contract.Requires<ArgumentNullException>(flyout != null);
-            // Passes throwOnError true, but this base version only sends a message, so any failure
-            // surfaces where the message is handled rather than here.
-            ShowFlyout(flyout, true);
+            // Passes throwOnError false, so a flyout already shown drops this one without an
+            // exception, as documented.
+            ShowFlyout(flyout, false);
         }
 
         /// <summary>

@@ -169,6 +169,9 @@ namespace Symerex.Desktop.ViewModels {
         /// </summary>
         public void HideFlyout() {
             lock (flyoutLock) {
+                if (!IsFlyoutShown) {
+                    return;
+                }
                 try {
                     // OnHide may throw; the finally block still clears IsFlyoutShown so the shell
                     // never stays stuck with a flyout marked as shown.
@@ -213,12 +216,13 @@ namespace Symerex.Desktop.ViewModels {
 
             lock (flyoutLock) {
                 if (!IsFlyoutShown) {
-                    // Register runs HideFlyout at once if the token is already cancelled; the lock
-                    // is re-entrant on the same thread, so this does not deadlock.
-                    flyoutCtRegistration = flyout.ShowToken.Register(HideFlyout);
                     FlyoutViewModel = flyout;
                     FlyoutViewModel.OnShow();
                     IsFlyoutShown = true;
+                    // Registered once the flyout is shown, as Register runs HideFlyout at once if
+                    // the token is already cancelled; the lock is re-entrant on the same thread,
+                    // so this does not deadlock.
+                    flyoutCtRegistration = flyout.ShowToken.Register(HideFlyout);
                 } else if (throwOnError) {
                     // Only one flyout is shown at a time; with throwOnError false, a second
                     // request is dropped silently.
@@ -264,7 +268,7 @@ namespace Symerex.Desktop.ViewModels {
         public bool TryShowFlyout(FlyoutViewModel flyout) {
             Contract.Requires<ArgumentNullException>(flyout != null);
             try {
-                ShowFlyout(flyout);
+                ShowFlyout(flyout, true);
                 return true;
             } catch (InvalidOperationException) {
                 return false;
@@ -272,13 +276,15 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         /// <summary>
-        /// Runs from both Dispose and the finalizer, so the flyout is hidden and the model disposed
-        /// on either path.
+        /// Runs from both Dispose and the finalizer; only Dispose hides the flyout and disposes the
+        /// model, since on the finalizer thread they may be finalized already.
         /// </summary>
         protected virtual void Dispose(bool disposing) {
             try {
-                HideFlyout();
-                MainModel.Dispose();
+                if (disposing) {
+                    HideFlyout();
+                    MainModel.Dispose();
+                }
             } finally {
                 // This sits in finally so that suppression still happens even when hiding or
                 // disposing throws.
@@ -297,7 +303,7 @@ namespace Symerex.Desktop.ViewModels {
 
         void HandleMessage(ShowFlyoutMessage msg) {
             if (msg.ThrowOnError) {
-                ShowFlyout(msg.Flyout);
+                ShowFlyout(msg.Flyout, true);
             } else {
                 TryShowFlyout(msg.Flyout);
             }
