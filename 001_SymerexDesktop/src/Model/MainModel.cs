@@ -159,7 +159,7 @@ namespace Symerex.Desktop.Model
                     }
 
                     var disposable = JsonConvert
-                        .DeserializeObject<List<RestParty>>(Properties.Settings.Default.PreviousParties);
+                        .DeserializeObject<List<RestParty>>(prevParties);
 
                     // Keeps only the newest 75 entries before appending, so the list never grows
                     // past 76. For example, 100 stored entries drop the oldest 25, and adding this
@@ -382,9 +382,10 @@ namespace Symerex.Desktop.Model
         {
             try
             {
-                // Closing is the same for both explicit disposal and finalization, since the
-                // player is the only resource held.
-                this.Close();
+                // Only explicit disposal closes the player, the only resource held; the finalizer
+                // touches no managed object, since the player may be finalized already.
+                if (disposing)
+                    this.Close();
             }
             finally
             {

@@ -34,9 +34,9 @@ namespace Symerex.Desktop.Audio.Input {
         }
 
         protected virtual void Dispose(bool disposing) {
-            // The flag lets only the first call through, even if Dispose and the finalizer race or
-            // Dispose is called again.
-            if (Interlocked.CompareExchange(ref this.isDisposed, 1, 0) == 0) {
+            // The flag lets only the first Dispose through, even if it is called again. The
+            // finalizer touches no managed object, since the loader may be finalized already.
+            if (disposing && Interlocked.CompareExchange(ref this.isDisposed, 1, 0) == 0) {
                 try {
                     this.sourceLoader.Dispose();
                 } finally {
