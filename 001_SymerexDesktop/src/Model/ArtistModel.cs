@@ -285,11 +285,16 @@ namespace Symerex.Desktop.Model
             // success.
             if (fanarts != null)
             {
-                this.FanartImages = fanarts;
-
                 // Next(count) yields 0 to count - 1, so 5 images give an index from 0 to 4. An
-                // empty array gives 0, which RandomFanartImage handles by returning null.
-                this.randomFanartIndex = random.Next(fanarts.Count);
+                // empty array gives 0, which RandomFanartImage handles by returning null. The
+                // index is set first, since setting FanartImages raises RandomFanartImage, and
+                // the shared Random is locked, since models load on several threads at once.
+                lock (random)
+                {
+                    this.randomFanartIndex = random.Next(fanarts.Count);
+                }
+
+                this.FanartImages = fanarts;
 
                 this.Log.Trace(() => $"Found {fanarts.Count} background images for '{this.ArtistName ?? "null"}'.");
 
@@ -347,7 +352,7 @@ namespace Symerex.Desktop.Model
                             catch (AccessViolationException ex)
                             {
                                 // After this exception artistName is still the empty string it
-                                // started as.
+                                // started as, and the name is left unset.
                                 this.Log.Warn($"An AccessViolationException was thrown while loading the name of artist '{this.TrackSpotifyId}': " + ex.ToString(), ex);
                             }
                         }
@@ -364,7 +369,10 @@ namespace Symerex.Desktop.Model
                 }
             }
 
-            this.ArtistName = artistName;
+            if (artistName.Length > 0)
+            {
+                this.ArtistName = artistName;
+            }
         }
 
         static Task ReportMissingFanart(string artistId)
