@@ -166,7 +166,7 @@ namespace Symerex.Desktop.ViewModels {
                     // password is what grants full control. No match leaves the password null and
                     // the party opens read-only.
                     RestParty matchedParty = (await loadPreviousPartiesTask).FirstOrDefault(
-                        rp => inputIsPublicPartyId ? rp.PublicPartyId == publicPartyId : rp.Id == partyId
+                        rp => inputIsPublicPartyId ? rp.PublicPartyId == publicPartyId : string.Equals(rp.Id, partyId, StringComparison.OrdinalIgnoreCase)
                     );
                     string adminPassword = (matchedParty != null) ? matchedParty.AdminPassword : null;
                     // The timeout token is created after the saved list has been awaited, so
@@ -295,9 +295,9 @@ namespace Symerex.Desktop.ViewModels {
 
         private bool CanExecuteOpenLastParty()
         {
-            // Result is read only after IsCompleted is true, so this check never blocks the UI
-            // thread waiting on the load.
-            return !busyIndicator.IsBusy && loadPreviousPartiesTask.IsCompleted && loadPreviousPartiesTask.Result.Any();
+            // Result is read only after the load has succeeded, so this check never blocks the UI
+            // thread waiting on the load, nor rethrows a failed load.
+            return !busyIndicator.IsBusy && loadPreviousPartiesTask.Status == TaskStatus.RanToCompletion && loadPreviousPartiesTask.Result.Any();
         }
 
         [ContractInvariantMethod]
