@@ -31,7 +31,7 @@ namespace Symerex.Desktop
         {
             Contract.Requires<ArgumentNullException>(uri != null);
             Contract.Requires<ArgumentNullException>(parameters != null);
-            Contract.Requires<ArgumentException>(parameters.All(kvp => !string.IsNullOrWhiteSpace(kvp.Item1)));
+            Contract.Requires<ArgumentException>(parameters.All(kvp => kvp == null || !string.IsNullOrWhiteSpace(kvp.Item1)));
             Contract.Ensures(Contract.Result<Uri>() != null);
 
             var builder = new UriBuilder(uri);

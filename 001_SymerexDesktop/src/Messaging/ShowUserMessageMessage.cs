@@ -66,8 +66,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            // Duration is not passed along, so the copy always has a zero duration.
-            object result = new ShowUserMessageMessage(this.Message, this.Level, this.Callback);
+            object result = new ShowUserMessageMessage(this.Message, this.Level, this.Callback, this.Duration);
 
             return result;
         }
@@ -140,8 +139,7 @@ namespace Symerex.Desktop.Messaging
             }
            else
             {
-                // The duration of the UserMessage is not carried across this conversion.
-                return new ShowUserMessageMessage(message.Message, message.Level, message.Callback);
+                return new ShowUserMessageMessage(message.Message, message.Level, message.Callback, message.Duration);
             }
         }
     }

@@ -131,8 +131,8 @@ namespace Symerex.Desktop.ViewModels {
                     var timeoutToken = App.GetDefaultTimeoutCt();
                     // The save stops at the default timeout or when the flyout closes, whichever
                     // comes first.
-                    var finalToken = CancellationTokenSource.CreateLinkedTokenSource(timeoutToken, onShowCts.Token).Token;
-                    await Content.SaveAsync(finalToken);
+                    using (var finalCts = CancellationTokenSource.CreateLinkedTokenSource(timeoutToken, onShowCts.Token))
+                        await Content.SaveAsync(finalCts.Token);
                     // Must be set before the flyout is cancelled, because cancelling can run
                     // OnHide, which would otherwise roll back what was just saved.
                     hasSaved = true;
