@@ -369,7 +369,7 @@ namespace Symerex.Desktop.Model
                 }
             }
 
-            if (artistName.Length > 0)
+            if (!string.IsNullOrWhiteSpace(artistName))
             {
                 this.ArtistName = artistName;
             }
