@@ -230,7 +230,7 @@ namespace Symerex.Desktop.Model
         #region Invariants
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
             // The track ID must always be set, because every load builds its link from it.
             Contract.Invariant(!string.IsNullOrWhiteSpace(this._TrackSpotifyId));

@@ -500,7 +500,7 @@ namespace Symerex.Desktop.Model
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
             // FanartImages must never be null for bindings, the track id must be set, and the
             // random index must never be negative.

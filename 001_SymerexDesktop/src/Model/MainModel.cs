@@ -106,9 +106,9 @@ namespace Symerex.Desktop.Model
         /// player is null whenever no party is open.
         /// </summary>
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             Contract.Invariant(this._SymerexApi != null);
             Contract.Invariant(this._LoginModel != null);
         }

@@ -118,7 +118,7 @@ namespace Symerex.Desktop.Model
         public Party Party
         {
             // The contracts make Party and Queue non-null for the whole lifetime, as
-            // __ObjectInvariant also states.
+            // ObjectInvariant also states.
             get { Contract.Ensures(Contract.Result<Party>() != null); return _Party; }
             private set { Contract.Requires<ArgumentNullException>(value != null); SetProperty(ref _Party, value); }
         }
@@ -938,7 +938,7 @@ namespace Symerex.Desktop.Model
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
             Contract.Invariant(audioOut != null);
             Contract.Invariant(_Party != null);

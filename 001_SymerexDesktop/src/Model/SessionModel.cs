@@ -34,9 +34,9 @@ namespace Symerex.Desktop.Model
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             Contract.Invariant(this._Session != null);
         }
     }

@@ -301,7 +301,7 @@ namespace Symerex.Desktop.Model
 
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
             Contract.Invariant(_Album != null);
             Contract.Invariant(_Artist != null);

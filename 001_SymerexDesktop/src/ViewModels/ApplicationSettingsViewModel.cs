@@ -85,8 +85,8 @@ namespace Symerex.Desktop.ViewModels {
         }, token);
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
         }
     }
 }

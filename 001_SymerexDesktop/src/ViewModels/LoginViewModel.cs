@@ -312,9 +312,9 @@ namespace Symerex.Desktop.ViewModels
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             Contract.Invariant(_LoginCommand != null);
             Contract.Invariant(_LoginModel != null);
             Contract.Invariant(_CreateSpotifyAccountCommand != null);

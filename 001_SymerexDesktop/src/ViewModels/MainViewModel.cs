@@ -312,8 +312,8 @@ namespace Symerex.Desktop.ViewModels {
         void HandleMessage(ShowUserMessageMessage m) => ShowMessage(m);
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(_HideFlyoutCommand != null);
             Contract.Invariant(_MainModel != null);
             Contract.Invariant(_OpenSettingsCommand != null);

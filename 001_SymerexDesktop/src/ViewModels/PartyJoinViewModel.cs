@@ -74,9 +74,9 @@ namespace Symerex.Desktop.ViewModels
         /// constraint, so zero is allowed.
         /// </summary>
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             Contract.Invariant(_OpenShareFlyoutCommand != null);
             Contract.Invariant(!string.IsNullOrWhiteSpace(_PartyId));
         }

@@ -133,9 +133,9 @@ namespace Symerex.Desktop.ViewModels
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             // A player is required by every party-related property.
             Contract.Invariant(this._Player != null);
         }

@@ -128,8 +128,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(_Player != null);
             Contract.Invariant(_PlayPauseCommand != null);
             Contract.Invariant(_SkipTrackCommand != null);

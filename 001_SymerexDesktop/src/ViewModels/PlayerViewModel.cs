@@ -89,8 +89,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod, DebuggerStepThrough]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(_PartyJoinViewModel != null);
             Contract.Invariant(_Player != null);
             Contract.Invariant(_PlayerControlsViewModel != null);

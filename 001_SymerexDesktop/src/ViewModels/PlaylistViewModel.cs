@@ -29,8 +29,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(_Playlist != null);
         }
 

@@ -10,8 +10,8 @@ namespace Symerex.Desktop.ViewModels {
     /// </summary>
     public abstract class SettingsContentViewModel : BaseViewModel {
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
         }
 
         public abstract bool IsValid { get; }

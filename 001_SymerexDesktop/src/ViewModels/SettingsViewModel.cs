@@ -41,8 +41,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(_ApplyChangesCommand != null);
             Contract.Invariant(_CancelCommand != null);
             Contract.Invariant(_Content != null);

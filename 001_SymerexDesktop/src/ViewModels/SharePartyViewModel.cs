@@ -55,8 +55,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(!string.IsNullOrWhiteSpace(_PartyId));
             Contract.Invariant(_PrintPageCommand != null);
             Contract.Invariant(_SaveQrToFileCommand != null);

@@ -301,9 +301,9 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             Contract.Invariant(_MainModel != null);
             Contract.Invariant(_OpenLastPartyCommand != null);
         }
@@ -361,7 +361,7 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        private new void ObjectInvariant()
         {
             Contract.Invariant(_BlacklistedArtists != null);
             Contract.Invariant(_BlacklistedTracks != null);

@@ -146,9 +146,9 @@ namespace Symerex.Desktop.ViewModels
         /// public member returns.
         /// </summary>
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
             Contract.Invariant(_CreatePartyCommand != null);
             Contract.Invariant(_MainModel != null);
             Contract.Invariant(_OpenPreviousPartyCommand != null);

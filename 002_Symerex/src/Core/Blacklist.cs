@@ -118,7 +118,7 @@ namespace Symerex.Core
         /// All four fields must be set: both arrays non-null, Api non-null and PartyId not blank.
         /// </summary>
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        private new void ObjectInvariant()
         {
             Contract.Invariant(this._Artists != null);
             Contract.Invariant(this._Api != null);

@@ -52,7 +52,7 @@ namespace Symerex.Core {
             => del?.DynamicInvoke(parameters ?? new object[0]);
 
         [ContractInvariantMethod]
-        protected virtual void __ObjectInvariant() {
+        protected virtual void ObjectInvariant() {
             Contract.Invariant(_Log != null);
         }
     }

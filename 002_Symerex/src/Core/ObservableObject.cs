@@ -57,8 +57,8 @@ namespace Symerex.Core {
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
         }
     }
 }

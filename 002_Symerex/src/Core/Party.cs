@@ -684,7 +684,7 @@ namespace Symerex.Core
         /// setter change has to leave all of these conditions true.
         /// </summary>
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        private new void ObjectInvariant()
         {
             // This mirrors the AdminPassword getter's postcondition. A password may be blank only
             // on a read-only party.

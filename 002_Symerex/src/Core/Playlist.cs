@@ -123,8 +123,8 @@ namespace Symerex.Core {
             => playlist?.ToRestPlaylist();
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
 
             // Checked on top of the logger invariant from the base classes.
             Contract.Invariant(!string.IsNullOrWhiteSpace(_PartyId));

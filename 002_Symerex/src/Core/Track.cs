@@ -268,8 +268,8 @@ namespace Symerex.Core {
         /// without ':', and a vote count that is never negative.
         /// </summary>
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant() {
-            base.__ObjectInvariant();
+        protected override void ObjectInvariant() {
+            base.ObjectInvariant();
             Contract.Invariant(!string.IsNullOrWhiteSpace(_TrackName));
             Contract.Invariant(!string.IsNullOrWhiteSpace(_SpotifyId));
             Contract.Invariant(!_SpotifyId.Contains(':'));

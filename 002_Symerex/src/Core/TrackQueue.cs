@@ -150,9 +150,9 @@ namespace Symerex.Core
         }
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
-            base.__ObjectInvariant();
+            base.ObjectInvariant();
 
             Contract.Invariant(IsReadOnly || !string.IsNullOrWhiteSpace(adminPassword));
             Contract.Invariant(_Api != null);

@@ -463,7 +463,7 @@ namespace Symerex.Web
         /// These must hold after construction: Api, Endpoint and a non-blank PartyId.
         /// </summary>
         [ContractInvariantMethod]
-        private void ObjectInvariant()
+        private new void ObjectInvariant()
         {
             Contract.Invariant(this.Api != null);
             Contract.Invariant(this.Endpoint != null);

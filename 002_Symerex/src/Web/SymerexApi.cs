@@ -230,7 +230,7 @@ namespace Symerex.Web
             playlist != null && playlist.Tracks != null && !string.IsNullOrWhiteSpace(playlist.Link) && !string.IsNullOrWhiteSpace(playlist.Name) && !string.IsNullOrWhiteSpace(playlist.Owner);
 
         [ContractInvariantMethod]
-        protected override void __ObjectInvariant()
+        protected override void ObjectInvariant()
         {
         }
     }

@@ -89,7 +89,7 @@ namespace Symerex.Desktop.Audio.Input {
         #region Runtime Invariants
 
         [ContractInvariantMethod]
-        private new void ObjectInvariant() {
+        private void ObjectInvariant() {
         }
         
         #endregion
