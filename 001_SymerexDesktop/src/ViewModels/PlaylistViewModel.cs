@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics.Contracts;
-using Symerex.Annotations;
 using GalaSoft.MvvmLight.CommandWpf;
 using SpotiFire;
 

@@ -1,7 +1,6 @@
 using System.Diagnostics.Contracts;
 using System.Threading;
 using System.Threading.Tasks;
-using Symerex.Annotations;
 
 namespace Symerex.Desktop.ViewModels {
     /// <summary>

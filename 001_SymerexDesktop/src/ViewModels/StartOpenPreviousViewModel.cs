@@ -6,7 +6,7 @@ using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Symerex.Annotations;
+using JetBrains.Annotations;
 using Symerex.Collections;
 using Symerex.Core;
 using Newtonsoft.Json;
