@@ -8,27 +8,21 @@ namespace Symerex {
 			// Colons are refused because LinkToId keeps only the text after the last one.
 			Contract.Requires<System.ArgumentException>(!id.Contains(':'));
 
-			string link = "spotify:artist:" + id;
-
-			return link;
+			return "spotify:artist:" + id;
 		}
 
 		public static string TrackIdToLink(string id) {
 			Contract.Requires<System.ArgumentNullException>(!string.IsNullOrWhiteSpace(id));
 			Contract.Requires<System.ArgumentException>(!id.Contains(':'));
 
-			string link = "spotify:track:" + id;
-
-			return link;
+			return "spotify:track:" + id;
 		}
 		
 		public static string LinkToId(string link) {
 			Contract.Requires<System.ArgumentNullException>(!string.IsNullOrWhiteSpace(link));
 
 			// With no colon, LastIndexOf gives -1, so the whole string is returned.
-			string id = link.Substring(link.LastIndexOf(':') + 1);
-			
-			return id;
+			return link.Substring(link.LastIndexOf(':') + 1);
 		}
 	}
 }

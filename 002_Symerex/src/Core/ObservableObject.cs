@@ -13,8 +13,7 @@ namespace Symerex.Core {
         [DataMember]
         public virtual string Name {
             get {
-                var tmp = _Name;
-                return tmp;
+                return _Name;
             }
             set {
                 SetProperty(ref _Name, value);

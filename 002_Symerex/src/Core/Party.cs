@@ -548,8 +548,7 @@ namespace Symerex.Core
         {
             get
             {
-                var result = _DateCreated;
-                return result;
+                return _DateCreated;
             }
             private set
             {
@@ -601,8 +600,7 @@ namespace Symerex.Core
         {
             get
             {
-                var result = _IsReadOnly;
-                return result;
+                return _IsReadOnly;
             }
             private set
             {
@@ -617,8 +615,7 @@ namespace Symerex.Core
         {
             get
             {
-                var result = _MaximumTrackLength;
-                return result;
+                return _MaximumTrackLength;
             }
             private set
             {
@@ -633,8 +630,7 @@ namespace Symerex.Core
         {
             get
             {
-                var result = _PublicId;
-                return result;
+                return _PublicId;
             }
             private set
             {
@@ -730,7 +726,7 @@ namespace Symerex.Core
         public Symerex.Web.RestParty ToRestParty()
         {
             // For a read-only party, AdminPassword is null in the result.
-            var result = new RestParty
+            return new RestParty
             {
                 AdminPassword = AdminPassword,
                 Blacklist = Blacklist,
@@ -743,7 +739,6 @@ namespace Symerex.Core
                 PublicPartyId = PublicId,
                 SpotifyUser = SpotifyUser
             };
-            return result;
         }
 
         /// <summary>
@@ -759,8 +754,7 @@ namespace Symerex.Core
             Contract.Requires<InvalidOperationException>(!string.IsNullOrWhiteSpace(Id));
             // A guest party cannot upload changes. This is checked before any request is made.
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "The party cannot be updated if it is read only.");
-            var result = Update(CancellationToken.None);
-            return result;
+            return Update(CancellationToken.None);
         }
 
         /// <summary>
@@ -776,8 +770,7 @@ namespace Symerex.Core
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "The party cannot be updated if it is read only.");
             // The whole Party is handed to the API, so the API decides which of its fields are
             // sent.
-            var result = Api.UpdatePartyAsync(this, token);
-            return result;
+            return Api.UpdatePartyAsync(this, token);
         }
 
         /// <summary>

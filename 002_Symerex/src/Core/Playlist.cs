@@ -26,8 +26,7 @@ namespace Symerex.Core {
 
         public string Link {
             get {
-                var tmp = _Link;
-                return tmp;
+                return _Link;
             }
             private set {
                 SetProperty(ref _Link, value);
@@ -40,9 +39,7 @@ namespace Symerex.Core {
         /// </summary>
         public override string Name {
             get {
-                var ret = PlaylistName;
-
-                return ret;
+                return PlaylistName;
             }
             set {
                 throw new System.NotSupportedException(
@@ -52,8 +49,7 @@ namespace Symerex.Core {
 
         public string Owner {
             get {
-                var tmp = _Owner;
-                return tmp;
+                return _Owner;
             }
             private set {
                 SetProperty(ref _Owner, value);
@@ -66,8 +62,7 @@ namespace Symerex.Core {
                 // setter and the invariant.
                 Contract.Ensures(!string.IsNullOrWhiteSpace(Contract.Result<string>()));
 
-                var tmp = _PartyId;
-                return tmp;
+                return _PartyId;
             }
             private set {
                 Contract.Requires<System.ArgumentNullException>(!string.IsNullOrWhiteSpace(value));
@@ -77,8 +72,7 @@ namespace Symerex.Core {
 
         public string PlaylistName {
             get {
-                var tmp = _PlaylistName;
-                return tmp;
+                return _PlaylistName;
             }
             private set {
                 SetProperty(ref _PlaylistName, value);
@@ -87,8 +81,7 @@ namespace Symerex.Core {
 
         public Track[] Tracks {
             get {
-                var tmp = _Tracks;
-                return tmp;
+                return _Tracks;
             }
             private set {
                 SetProperty(ref _Tracks, value);
@@ -112,8 +105,7 @@ namespace Symerex.Core {
             // promise depends on it being set.
             Contract.Ensures(Contract.Result<string>() != null);
 
-            var result = Name;
-            return result;
+            return Name;
         }
 
         /// <summary>

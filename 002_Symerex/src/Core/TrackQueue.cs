@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.ComponentModel;
 using System.Diagnostics.Contracts;
@@ -36,8 +35,7 @@ namespace Symerex.Core
         {
             get
             {
-                ISymerexApi Result = _Api;
-                return Result;
+                return _Api;
             }
             private set
             {
@@ -50,8 +48,7 @@ namespace Symerex.Core
         {
             get
             {
-                int Result = queue.Count;
-                return Result;
+                return queue.Count;
             }
         }
 
@@ -59,8 +56,7 @@ namespace Symerex.Core
         {
             get
             {
-                Track Result = queue.FirstOrDefault();
-                return Result;
+                return queue.FirstOrDefault();
             }
         }
 
@@ -68,8 +64,7 @@ namespace Symerex.Core
         {
             get
             {
-                ConnectionState Result = liveApi.ConnectionState;
-                return Result;
+                return liveApi.ConnectionState;
             }
         }
 
@@ -77,8 +72,7 @@ namespace Symerex.Core
         {
             get
             {
-                bool Result = _IsReadOnly;
-                return Result;
+                return _IsReadOnly;
             }
             private set
             {
@@ -90,8 +84,7 @@ namespace Symerex.Core
         {
             get
             {
-                bool Result = Count > 0;
-                return Result;
+                return Count > 0;
             }
         }
 
@@ -101,8 +94,7 @@ namespace Symerex.Core
             {
                 Contract.Ensures(!string.IsNullOrWhiteSpace(Contract.Result<string>()));
 
-                string Result = _PartyId;
-                return Result;
+                return _PartyId;
             }
             private set
             {
@@ -115,12 +107,10 @@ namespace Symerex.Core
         {
             get
             {
-                Track result;
                 lock (queueLock)
                 {
-                    result = queue[index];
+                    return queue[index];
                 }
-                return result;
             }
         }
 
@@ -175,8 +165,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(track != null);
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot enqueue or vote if the TrackQueue is read-only.");
 
-            Task result = EnqueueOrVoteAsync(track, CancellationToken.None);
-            return result;
+            return EnqueueOrVoteAsync(track, CancellationToken.None);
         }
 
         public Task EnqueueOrVoteAsync(Track track, CancellationToken token)
@@ -184,8 +173,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(track != null);
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot enqueue or vote if the TrackQueue is read-only.");
 
-            Task result = EnqueueOrVoteAsync(track.TrackName, track.SpotifyId, token);
-            return result;
+            return EnqueueOrVoteAsync(track.TrackName, track.SpotifyId, token);
         }
 
         public Task EnqueueOrVoteAsync(string name, string spotifyId)
@@ -194,8 +182,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(spotifyId));
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot enqueue or vote if the TrackQueue is read-only.");
 
-            Task result = EnqueueOrVoteAsync(name, spotifyId, CancellationToken.None);
-            return result;
+            return EnqueueOrVoteAsync(name, spotifyId, CancellationToken.None);
         }
 
         public Task EnqueueOrVoteAsync(string name, string spotifyId, CancellationToken token)
@@ -205,8 +192,7 @@ namespace Symerex.Core
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot enqueue or vote if the TrackQueue is read-only.");
 
             token.ThrowIfCancellationRequested();
-            Task result = Api.EnqueueOrVoteAsync(PartyId, name, spotifyId, token);
-            return result;
+            return Api.EnqueueOrVoteAsync(PartyId, name, spotifyId, token);
         }
 
         public IEnumerator<Track> GetEnumerator()
@@ -219,16 +205,14 @@ namespace Symerex.Core
                 snapshot = queue.ToList();
             }
 
-            IEnumerator<Track> result = snapshot.GetEnumerator();
-            return result;
+            return snapshot.GetEnumerator();
         }
 
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator()
         {
             Contract.Ensures(Contract.Result<System.Collections.IEnumerator>() != null);
 
-            System.Collections.IEnumerator result = GetEnumerator();
-            return result;
+            return GetEnumerator();
         }
 
         public Task RemoveAsync(Track track)
@@ -236,8 +220,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(track != null);
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot remove if the TrackQueue is read-only.");
 
-            Task result = RemoveAsync(track, CancellationToken.None);
-            return result;
+            return RemoveAsync(track, CancellationToken.None);
         }
 
         public Task RemoveAsync(Track track, CancellationToken token)
@@ -245,8 +228,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(track != null);
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot remove if the TrackQueue is read-only.");
 
-            Task result = RemoveAsync(spotifyId: track.SpotifyId, token: token);
-            return result;
+            return RemoveAsync(spotifyId: track.SpotifyId, token: token);
         }
 
         public Task RemoveAsync(string spotifyId)
@@ -254,8 +236,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(!string.IsNullOrWhiteSpace(spotifyId));
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot remove if the TrackQueue is read-only.");
 
-            Task result = RemoveAsync(spotifyId, CancellationToken.None);
-            return result;
+            return RemoveAsync(spotifyId, CancellationToken.None);
         }
 
         public Task RemoveAsync(string spotifyId, CancellationToken token)
@@ -269,21 +250,18 @@ namespace Symerex.Core
             {
                 if (!queue.RemoveWhere(t => t.SpotifyId == spotifyId).Any())
                 {
-                    Task<bool> localRemoval = Task.FromResult(false);
-                    return localRemoval;
+                    return Task.FromResult(false);
                 }
             }
 
-            Task remoteRemoval = Api.RemoveTrackAsync(PartyId, adminPassword, spotifyId, token);
-            return remoteRemoval;
+            return Api.RemoveTrackAsync(PartyId, adminPassword, spotifyId, token);
         }
 
         public Task SkipAsync()
         {
             Contract.Requires<InvalidOperationException>(!IsReadOnly, "Cannot skip if the TrackQueue is read-only.");
 
-            Task result = SkipAsync(CancellationToken.None);
-            return result;
+            return SkipAsync(CancellationToken.None);
         }
 
         public Task SkipAsync(CancellationToken token)
@@ -293,8 +271,7 @@ namespace Symerex.Core
             token.ThrowIfCancellationRequested();
             Pop();
 
-            Task result = liveApi.SignalNextTrackAsync(token);
-            return result;
+            return liveApi.SignalNextTrackAsync(token);
         }
 
         protected virtual void Dispose(bool disposing)
@@ -317,11 +294,9 @@ namespace Symerex.Core
         {
             lock (queueLock)
             {
-                ObservableCollection<Track> observableQueue = queue;
-
-                if (observableQueue != null && observableQueue.Any())
+                if (queue != null && queue.Any())
                 {
-                    observableQueue.RemoveAt(0);
+                    queue.RemoveAt(0);
                 }
             }
         }
@@ -379,8 +354,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(party.AdminPassword));
             Contract.Requires<ArgumentException>(!party.IsReadOnly);
 
-            Task<TrackQueue> result = OpenAsync(party, CancellationToken.None);
-            return result;
+            return OpenAsync(party, CancellationToken.None);
         }
 
         public static Task<TrackQueue> OpenAsync(Party party, CancellationToken token)
@@ -389,8 +363,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(party.AdminPassword));
             Contract.Requires<ArgumentException>(!party.IsReadOnly);
 
-            Task<TrackQueue> result = OpenAsync(party.Id, party.AdminPassword, party.Api, token);
-            return result;
+            return OpenAsync(party.Id, party.AdminPassword, party.Api, token);
         }
 
         public static Task<TrackQueue> OpenAsync(string partyId, string adminPassword, ISymerexApi api)
@@ -399,8 +372,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(partyId));
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(adminPassword));
 
-            Task<TrackQueue> result = OpenAsync(partyId, adminPassword, api, CancellationToken.None);
-            return result;
+            return OpenAsync(partyId, adminPassword, api, CancellationToken.None);
         }
 
         public static async Task<TrackQueue> OpenAsync(string partyId, string adminPassword, ISymerexApi api, CancellationToken token)
@@ -410,7 +382,6 @@ namespace Symerex.Core
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(adminPassword));
 
             token.ThrowIfCancellationRequested();
-            ISymerexApi apiInstance = api;
             ILiveApi liveApi = api.CreateLiveConnection(partyId, adminPassword);
 
             RestTrack[] apiTracks;
@@ -425,24 +396,21 @@ namespace Symerex.Core
                 throw;
             }
             IEnumerable<Track> tracks = apiTracks.Select(restTrack => new Track(restTrack));
-            TrackQueue result = new TrackQueue(apiInstance, liveApi, tracks, partyId, adminPassword, false);
-            return result;
+            return new TrackQueue(api, liveApi, tracks, partyId, adminPassword, false);
         }
 
         public static Task<TrackQueue> OpenReadOnlyAsync(Party party)
         {
             Contract.Requires<ArgumentNullException>(party != null);
 
-            Task<TrackQueue> result = OpenReadOnlyAsync(party, CancellationToken.None);
-            return result;
+            return OpenReadOnlyAsync(party, CancellationToken.None);
         }
 
         public static Task<TrackQueue> OpenReadOnlyAsync(Party party, CancellationToken token)
         {
             Contract.Requires<ArgumentNullException>(party != null);
 
-            Task<TrackQueue> result = OpenReadOnlyAsync(party.Id, party.Api, token);
-            return result;
+            return OpenReadOnlyAsync(party.Id, party.Api, token);
         }
 
         public static Task<TrackQueue> OpenReadOnlyAsync(string partyId, ISymerexApi api)
@@ -450,8 +418,7 @@ namespace Symerex.Core
             Contract.Requires<ArgumentException>(api != null);
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(partyId));
 
-            Task<TrackQueue> result = OpenReadOnlyAsync(partyId, api, CancellationToken.None);
-            return result;
+            return OpenReadOnlyAsync(partyId, api, CancellationToken.None);
         }
 
         public static async Task<TrackQueue> OpenReadOnlyAsync(string partyId, ISymerexApi api, CancellationToken token)
@@ -460,7 +427,6 @@ namespace Symerex.Core
             Contract.Requires<ArgumentException>(!string.IsNullOrWhiteSpace(partyId));
 
             token.ThrowIfCancellationRequested();
-            ISymerexApi apiInstance = api;
             ILiveApi liveApi = api.CreateReadOnlyLiveConnection(partyId);
 
             RestTrack[] apiTracks;
@@ -475,8 +441,7 @@ namespace Symerex.Core
                 throw;
             }
             IEnumerable<Track> tracks = apiTracks.Select(restTrack => new Track(restTrack));
-            TrackQueue result = new TrackQueue(apiInstance, liveApi, tracks, partyId, null, true);
-            return result;
+            return new TrackQueue(api, liveApi, tracks, partyId, null, true);
         }
     }
 }
