@@ -19,8 +19,7 @@ namespace Symerex.Desktop {
 		/// </summary>
 		public bool IsBusy {
 			get {
-				bool busy = isBusy > 0;
-				return busy;
+				return isBusy > 0;
 			}
 			private set {
 				// Collapses the count to 0 or 1, dropping any outstanding blocks.
@@ -31,8 +30,7 @@ namespace Symerex.Desktop {
 
 		public bool IsNotBusy {
 			get {
-				bool notBusy = !IsBusy;
-				return notBusy;
+				return !IsBusy;
 			}
 		}
 

@@ -20,8 +20,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(callback != null);
             Contract.Requires<ArgumentOutOfRangeException>(milliseconds >= 0);
 
-            var task = dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds));
-            return task;
+            return dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds));
         }
 
         public static Task DispatchIn(this Dispatcher dispatcher, Action callback, TimeSpan time)
@@ -29,8 +28,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(dispatcher != null);
             Contract.Requires<ArgumentNullException>(callback != null);
 
-            var task = dispatcher.DispatchIn(callback, time, DispatcherPriority.Background);
-            return task;
+            return dispatcher.DispatchIn(callback, time, DispatcherPriority.Background);
         }
 
         public static Task DispatchIn(this Dispatcher dispatcher, Action callback, int milliseconds, DispatcherPriority priority)
@@ -39,8 +37,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(callback != null);
             Contract.Requires<ArgumentOutOfRangeException>(milliseconds >= 0);
 
-            var task = dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds), priority);
-            return task;
+            return dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds), priority);
         }
 
         /// <summary>
@@ -67,8 +64,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(callback != null);
             Contract.Requires<ArgumentOutOfRangeException>(milliseconds >= 0);
 
-            var task = dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds));
-            return task;
+            return dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds));
         }
 
         public static Task<T> DispatchIn<T>(this Dispatcher dispatcher, Func<T> callback, TimeSpan time)
@@ -76,8 +72,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(dispatcher != null);
             Contract.Requires<ArgumentNullException>(callback != null);
 
-            var task = dispatcher.DispatchIn(callback, time, DispatcherPriority.Background);
-            return task;
+            return dispatcher.DispatchIn(callback, time, DispatcherPriority.Background);
         }
 
         public static Task<T> DispatchIn<T>(this Dispatcher dispatcher, Func<T> callback, int milliseconds, DispatcherPriority priority)
@@ -86,8 +81,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(callback != null);
             Contract.Requires<ArgumentOutOfRangeException>(milliseconds >= 0);
 
-            var task = dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds), priority);
-            return task;
+            return dispatcher.DispatchIn(callback, TimeSpan.FromMilliseconds(milliseconds), priority);
         }
 
         /// <summary>
@@ -102,15 +96,13 @@ namespace Symerex.Desktop
             if (time > TimeSpan.Zero)
                 await Task.Delay(time).ConfigureAwait(false);
 
-            var re = await dispatcher.InvokeAsync(callback, priority);
-            return re;
+            return await dispatcher.InvokeAsync(callback, priority);
         }
 
         internal static Task<PlaylistContainer> LoadAsync(this PlaylistContainer playlistContainer)
         {
             Contract.Requires<ArgumentNullException>(playlistContainer != null);
-            var task = playlistContainer.LoadAsync(CancellationToken.None);
-            return task;
+            return playlistContainer.LoadAsync(CancellationToken.None);
         }
 
         /// <summary>
@@ -137,8 +129,7 @@ namespace Symerex.Desktop
         internal static Task<T> LoadAsync<T>(this T item) where T : IAsyncLoaded
         {
             Contract.Requires<ArgumentNullException>(item != null);
-            var task = item.LoadAsync(CancellationToken.None);
-            return task;
+            return item.LoadAsync(CancellationToken.None);
         }
 
         /// <summary>

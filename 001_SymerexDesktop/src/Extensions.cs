@@ -18,9 +18,7 @@ namespace Symerex.Desktop
             Contract.Requires<ArgumentNullException>(uri != null);
             Contract.Ensures(Contract.Result<Uri>() != null);
 
-            var result = uri.AddParameters(Tuple.Create(paramName, paramValue));
-
-            return result;
+            return uri.AddParameters(Tuple.Create(paramName, paramValue));
         }
 
         /// <summary>
@@ -44,8 +42,7 @@ namespace Symerex.Desktop
 
             builder.Query = query.ToString();
 
-            var result = new Uri(builder.ToString());
-            return result;
+            return new Uri(builder.ToString());
         }
 
         public static T MaxBy<T, TComparand>(this IEnumerable<T> collection, Func<T, TComparand> selector)

@@ -31,9 +31,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new ChangeViewModelMessage(this.NewViewModel);
-
-            return result;
+            return new ChangeViewModelMessage(this.NewViewModel);
         }
 
         public override bool Equals(object obj)

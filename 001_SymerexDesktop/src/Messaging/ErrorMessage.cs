@@ -44,9 +44,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new ErrorMessage(this.Message, this.Exception);
-
-            return result;
+            return new ErrorMessage(this.Message, this.Exception);
         }
 
         public override bool Equals(object obj)

@@ -26,9 +26,7 @@ namespace Symerex.Desktop.Messaging
             Contract.Ensures(Contract.Result<object>() != null);
 
             // As a struct, the copy is boxed into a new object on return.
-            object result = new FullscreenStateChangedMessage(this.IsFullscreen);
-
-            return result;
+            return new FullscreenStateChangedMessage(this.IsFullscreen);
         }
 
         public override bool Equals(object obj)

@@ -36,9 +36,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new ShowFlyoutMessage(this.Flyout, this.ThrowOnError);
-
-            return result;
+            return new ShowFlyoutMessage(this.Flyout, this.ThrowOnError);
         }
 
         public override bool Equals(object obj)

@@ -66,9 +66,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new ShowUserMessageMessage(this.Message, this.Level, this.Callback, this.Duration);
-
-            return result;
+            return new ShowUserMessageMessage(this.Message, this.Level, this.Callback, this.Duration);
         }
 
         public override bool Equals(object obj)

@@ -18,9 +18,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new ToggleFullscreenMessage();
-
-            return result;
+            return new ToggleFullscreenMessage();
         }
 
         public override bool Equals(object obj)

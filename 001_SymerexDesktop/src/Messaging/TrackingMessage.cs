@@ -38,9 +38,7 @@ namespace Symerex.Desktop.Messaging
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new TrackingMessage(this.EventName, this.EventCategory, this.EventType);
-
-            return result;
+            return new TrackingMessage(this.EventName, this.EventCategory, this.EventType);
         }
 
         public override bool Equals(object obj)

@@ -57,8 +57,7 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var name = this.AlbumName;
-                return name;
+                return this.AlbumName;
             }
             // Name is read-only for albums; it always comes from AlbumName.
             set { throw new NotSupportedException("Setting the name on an album is not allowed."); }
@@ -81,8 +80,7 @@ namespace Symerex.Desktop.Model
             {
                 Contract.Ensures(!string.IsNullOrWhiteSpace(Contract.Result<string>()));
 
-                var trackId = this._TrackSpotifyId;
-                return trackId;
+                return this._TrackSpotifyId;
             }
             private set
             {
@@ -150,8 +148,6 @@ namespace Symerex.Desktop.Model
                     this.AlbumName = loadedAlbum.Name;
                 }
             }
-
-            return;
         }
 
         private async Task LoadCoverAsync()

@@ -57,9 +57,7 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var value = _ArtistName;
-
-                return value;
+                return _ArtistName;
             }
             private set
             {
@@ -78,9 +76,7 @@ namespace Symerex.Desktop.Model
             {
                 Contract.Ensures(Contract.Result<ObservableCollection<string>>() != null);
 
-                var value = this._FanartImages;
-
-                return value;
+                return this._FanartImages;
             }
             private set
             {
@@ -98,9 +94,7 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var value = this.ArtistName;
-
-                return value;
+                return this.ArtistName;
             }
             set
             {
@@ -114,9 +108,7 @@ namespace Symerex.Desktop.Model
             {
                 // Guards the index against a collection shorter than the stored index, including
                 // an empty one.
-                var result = this.FanartImages.Count > this.randomFanartIndex ? this.FanartImages[this.randomFanartIndex] : null;
-
-                return result;
+                return this.FanartImages.Count > this.randomFanartIndex ? this.FanartImages[this.randomFanartIndex] : null;
             }
         }
 
@@ -126,9 +118,7 @@ namespace Symerex.Desktop.Model
             {
                 Contract.Ensures(!string.IsNullOrWhiteSpace(Contract.Result<string>()));
 
-                var value = this._TrackSpotifyId;
-
-                return value;
+                return this._TrackSpotifyId;
             }
             private set
             {
@@ -173,9 +163,7 @@ namespace Symerex.Desktop.Model
         {
             // Combines the session hash and the track id hash with a fixed prime. The constant
             // product is unchecked so overflow wraps rather than throws.
-            int hashCode = (unchecked(29 * 486187739) + this.Session.GetHashCode()) * 486187739 + this.TrackSpotifyId.GetHashCode();
-
-            return hashCode;
+            return (unchecked(29 * 486187739) + this.Session.GetHashCode()) * 486187739 + this.TrackSpotifyId.GetHashCode();
         }
 
         public async Task LoadFanartsAsync()
@@ -306,9 +294,7 @@ namespace Symerex.Desktop.Model
         {
             Contract.Ensures(Contract.Result<string>() != null);
 
-            var value = this.Name;
-
-            return value;
+            return this.Name;
         }
 
         /// <summary>
@@ -381,9 +367,7 @@ namespace Symerex.Desktop.Model
 
             // Posts an empty JSON object to the report endpoint, bounded by the app's default
             // timeout.
-            var result = httpClient.PostAsync(string.Format(MissingFanartFormatString, artistId), new StringContent("{ }"), App.GetDefaultTimeoutCt());
-
-            return result;
+            return httpClient.PostAsync(string.Format(MissingFanartFormatString, artistId), new StringContent("{ }"), App.GetDefaultTimeoutCt());
         }
 
         private async Task<string> GetMusicBrainzIdAsync(Artist artist)

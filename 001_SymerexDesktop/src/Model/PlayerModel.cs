@@ -920,10 +920,8 @@ namespace Symerex.Desktop.Model
             }
 
             // CheckPost rethrows load faults as they are, not wrapped in an AggregateException.
-            var t2 = track.LoadAsync()
+            return track.LoadAsync()
                 .ContinueWith(CheckPost);
-
-            return t2;
         }
 
         /// <summary>

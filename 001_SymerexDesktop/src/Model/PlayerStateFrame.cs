@@ -50,8 +50,7 @@ namespace Symerex.Desktop.Model
         public static PlayerStateFrame Capture(PlayerModel pm)
         {
             Contract.Requires<ArgumentNullException>(pm != null);
-            var result = new PlayerStateFrame(pm);
-            return result;
+            return new PlayerStateFrame(pm);
         }
     }
 }

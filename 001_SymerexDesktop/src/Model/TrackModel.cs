@@ -54,12 +54,9 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var progress = PlayProgress;
                 // Duration is read from the stored progress, so it stays zero until a progress
                 // with a total time has been assigned.
-                var output = progress.TotalTime;
-
-                return output;
+                return PlayProgress.TotalTime;
             }
 
         }
@@ -70,8 +67,7 @@ namespace Symerex.Desktop.Model
             {
                 // The cast compares the player's current track by reference as a core track, so an
                 // equal but distinct instance does not count as current.
-                var output = (Core.Track)Player.Current == this;
-                return output;
+                return (Core.Track)Player.Current == this;
             }
         }
 
@@ -81,8 +77,7 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var output = _IsPlaying;
-                return output;
+                return _IsPlaying;
             }
             set
             {
@@ -96,8 +91,7 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var output = _PlayProgress;
-                return output;
+                return _PlayProgress;
             }
 
             private set
@@ -113,10 +107,7 @@ namespace Symerex.Desktop.Model
         {
             get
             {
-                var progress = PlayProgress;
-                var output = progress.Percentage;
-
-                return output;
+                return PlayProgress.Percentage;
             }
         }
 
@@ -224,8 +215,7 @@ namespace Symerex.Desktop.Model
             {
                 // The progress starts at zero played time, with the loaded track's length as the
                 // total.
-                var result = new TrackProgress(TimeSpan.Zero, track.Duration);
-                return result;
+                return new TrackProgress(TimeSpan.Zero, track.Duration);
             }
         }
 
@@ -288,8 +278,7 @@ namespace Symerex.Desktop.Model
 
         bool ThePlayerIsNotReadOnly()
         {
-            var output = !Player.IsReadOnly;
-            return output;
+            return !Player.IsReadOnly;
         }
 
         TrackProgress GetTrackDurationFromTask(System.Threading.Tasks.Task<TrackProgress> task)

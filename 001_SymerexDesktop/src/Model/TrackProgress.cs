@@ -75,9 +75,7 @@ namespace Symerex.Desktop.Model
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            object result = new TrackProgress(this.PlayedTime, this.TotalTime);
-
-            return result;
+            return new TrackProgress(this.PlayedTime, this.TotalTime);
         }
 
         public override bool Equals(object obj)

@@ -71,8 +71,7 @@ namespace Symerex.Desktop.Model
         {
             Contract.Ensures(Contract.Result<object>() != null);
 
-            var userMessage = new UserMessage(this.Message, this.Level, this.Callback);
-            return userMessage;
+            return new UserMessage(this.Message, this.Level, this.Callback);
         }
 
         public override bool Equals(object obj)

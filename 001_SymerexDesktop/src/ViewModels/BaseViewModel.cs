@@ -23,11 +23,10 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         public virtual FlyoutViewModel GetSettingsFlyout() {
-            FlyoutViewModel result = null;
             // A subclass that sets IsSettingsFlyoutAvailable must override this method to return a
             // non-null flyout.
             Contract.Ensures(!IsSettingsFlyoutAvailable || Contract.Result<FlyoutViewModel>() != null);
-            return result;
+            return null;
         }
 
         public virtual void NavigateTo(BaseViewModel viewModel) {

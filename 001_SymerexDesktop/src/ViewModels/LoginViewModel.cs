@@ -116,8 +116,7 @@ namespace Symerex.Desktop.ViewModels
 
         public override FlyoutViewModel GetSettingsFlyout()
         {
-            var result = new SettingsViewModel(new ApplicationSettingsViewModel(mainModel));
-            return result;
+            return new SettingsViewModel(new ApplicationSettingsViewModel(mainModel));
         }
 
         /// <summary>

@@ -104,9 +104,7 @@ namespace Symerex.Desktop.ViewModels
                 var starredPlaylist = this.StarredTracks;
                 // The starred tracks always appear first and are never filtered by the search
                 // text. Before they load, only the user playlists are listed.
-                var result = starredPlaylist == null ? playlists : new[] { starredPlaylist }.Concat(playlists);
-
-                return result;
+                return starredPlaylist == null ? playlists : new[] { starredPlaylist }.Concat(playlists);
             }
         }
 
@@ -117,8 +115,7 @@ namespace Symerex.Desktop.ViewModels
             get
             {
                 Contract.Ensures(Contract.Result<Party>() != null);
-                var ret = this.Player.Party;
-                return ret;
+                return this.Player.Party;
             }
         }
 
@@ -145,8 +142,7 @@ namespace Symerex.Desktop.ViewModels
             get
             {
                 Contract.Ensures(Contract.Result<PlayerModel>() != null);
-                var ret = this._Player;
-                return ret;
+                return this._Player;
             }
 
             private set
@@ -171,8 +167,7 @@ namespace Symerex.Desktop.ViewModels
             get
             {
                 Contract.Ensures(Contract.Result<SmartObservableCollection<PlaylistViewModel>>() != null);
-                var ret = this._UserPlaylists;
-                return ret;
+                return this._UserPlaylists;
             }
         }
 
@@ -337,8 +332,7 @@ namespace Symerex.Desktop.ViewModels
         private bool FallbackPlaylistSelector(PlaylistViewModel p)
         {
             Contract.Requires<ArgumentNullException>(p != null);
-            var ret = this.FallbackPlaylistSelector(p.Playlist);
-            return ret;
+            return this.FallbackPlaylistSelector(p.Playlist);
         }
 
         /// <summary>

@@ -64,11 +64,8 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         public override FlyoutViewModel GetSettingsFlyout() {
-            // The contract is declared after the result is built; Code Contracts moves it to
-            // method exit regardless of where it is written in the body.
-            FlyoutViewModel result = new SettingsViewModel(new PartySettingsViewModel(Player));
             Contract.Ensures(!IsSettingsFlyoutAvailable || Contract.Result<FlyoutViewModel>() != null);
-            return result;
+            return new SettingsViewModel(new PartySettingsViewModel(Player));
         }
 
         /// <summary>

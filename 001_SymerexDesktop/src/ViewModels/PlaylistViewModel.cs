@@ -50,9 +50,8 @@ namespace Symerex.Desktop.ViewModels {
         public Playlist Playlist {
             [Pure]
             get {
-                var res = _Playlist;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<Playlist>() != null);
+                return _Playlist;
             }
             private set {
                 Contract.Requires(value != null);
@@ -72,8 +71,7 @@ namespace Symerex.Desktop.ViewModels {
         public TimeSpan TotalDuration {
             [Pure]
             get {
-                var res = _TotalDuration;
-                return res;
+                return _TotalDuration;
             }
             private set {
                 SetProperty(ref _TotalDuration, value);
@@ -91,8 +89,7 @@ namespace Symerex.Desktop.ViewModels {
 
         [Pure]
         public static implicit operator Playlist(PlaylistViewModel playlist) {
-            var res = playlist?.Playlist;
-            return res;
+            return playlist?.Playlist;
         }
     }
 }

@@ -52,9 +52,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand ApplyChangesCommand {
             [Pure]
             get {
-                var res = _ApplyChangesCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _ApplyChangesCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -65,8 +64,7 @@ namespace Symerex.Desktop.ViewModels {
         public BusyIndicator BusyIndicator {
             [Pure]
             get {
-                var res = _BusyIndicator;
-                return res;
+                return _BusyIndicator;
             }
             private set {
                 SetProperty(ref _BusyIndicator, value);
@@ -76,9 +74,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand CancelCommand {
             [Pure]
             get {
-                var res = _CancelCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _CancelCommand;
             }
             set {
                 Contract.Requires(value != null);
@@ -89,9 +86,8 @@ namespace Symerex.Desktop.ViewModels {
         public SettingsContentViewModel Content {
             [Pure]
             get {
-                var res = _Content;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<SettingsContentViewModel>() != null);
+                return _Content;
             }
             private set {
                 Contract.Requires(value != null);
@@ -102,8 +98,7 @@ namespace Symerex.Desktop.ViewModels {
         public override CancellationToken ShowToken {
             [Pure]
             get {
-                var res = onShowCts.Token;
-                return res;
+                return onShowCts.Token;
             }
         }
 

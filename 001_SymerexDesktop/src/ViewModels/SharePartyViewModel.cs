@@ -68,9 +68,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand CloseFlyoutCommand {
             [Pure]
             get {
-                var res = _CloseFlyoutCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _CloseFlyoutCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -81,8 +80,7 @@ namespace Symerex.Desktop.ViewModels {
         public string PartyId {
             [Pure]
             get {
-                var res = _PartyId;
-                return res;
+                return _PartyId;
             }
             private set {
                 SetProperty(ref _PartyId, value);
@@ -92,9 +90,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand PrintPageCommand {
             [Pure]
             get {
-                var res = _PrintPageCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _PrintPageCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -105,9 +102,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand<Control> SaveQrToFileCommand {
             [Pure]
             get {
-                var res = _SaveQrToFileCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand<Control>>() != null);
+                return _SaveQrToFileCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -118,9 +114,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand ShareOnFacebookCommand {
             [Pure]
             get {
-                var res = _ShareOnFacebookCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _ShareOnFacebookCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -131,9 +126,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand ShareOnGooglePlusCommand {
             [Pure]
             get {
-                var res = _ShareOnGooglePlusCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _ShareOnGooglePlusCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -144,9 +138,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand ShareOnTwitterCommand {
             [Pure]
             get {
-                var res = _ShareOnTwitterCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _ShareOnTwitterCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -157,9 +150,8 @@ namespace Symerex.Desktop.ViewModels {
         public RelayCommand ShareOnVKCommand {
             [Pure]
             get {
-                var res = _ShareOnVKCommand;
-                Contract.Ensures(res != null);
-                return res;
+                Contract.Ensures(Contract.Result<RelayCommand>() != null);
+                return _ShareOnVKCommand;
             }
             private set {
                 Contract.Requires(value != null);
@@ -170,8 +162,7 @@ namespace Symerex.Desktop.ViewModels {
         public int PublicPartyId {
             [Pure]
             get {
-                var res = _PublicPartyId;
-                return res;
+                return _PublicPartyId;
             }
             private set {
                 SetProperty(ref _PublicPartyId, value);
@@ -181,8 +172,7 @@ namespace Symerex.Desktop.ViewModels {
         public override CancellationToken ShowToken {
             [Pure]
             get {
-                var res = onShowCts.Token;
-                return res;
+                return onShowCts.Token;
             }
         }
 

@@ -77,8 +77,7 @@ namespace Symerex.Desktop.ViewModels
 
         public override FlyoutViewModel GetSettingsFlyout()
         {
-            var result = new SettingsViewModel(new ApplicationSettingsViewModel(MainModel));
-            return result;
+            return new SettingsViewModel(new ApplicationSettingsViewModel(MainModel));
         }
 
         /// <summary>

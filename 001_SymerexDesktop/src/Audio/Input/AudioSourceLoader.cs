@@ -25,9 +25,8 @@ namespace Symerex.Desktop.Audio.Input {
         [ImportMany(typeof(AudioSource))]
         protected Lazy<AudioSource, IAudioSourceMetadata>[] Imports {
             get {
-                var _ = this._Imports;
-                Contract.Ensures(_ != null);
-                return _;
+                Contract.Ensures(Contract.Result<Lazy<AudioSource, IAudioSourceMetadata>[]>() != null);
+                return this._Imports;
             }
             private set {
                 if (value == null) throw new ArgumentNullException("value");
@@ -38,33 +37,26 @@ namespace Symerex.Desktop.Audio.Input {
         public AudioSource this[int index] {
             get {
                 // Reading Value creates the plugin the first time this index is used.
-                var _ = this.Imports[index].Value;
-                return _;
+                return this.Imports[index].Value;
             }
         }
 
         #region IEnumerable Implementation
 
         public IEnumerator<AudioSource> GetEnumerator() {
-            var importObjects = this.Imports.Select(i => i.Value);
+            Contract.Ensures(Contract.Result<IEnumerator<AudioSource>>() != null);
             // ToList creates every source up front, so the enumerator is not tied to the array
             // that Dispose swaps out.
-            var sources = importObjects.ToList();
-            IEnumerator<AudioSource> _ = sources.GetEnumerator();
-
-            Contract.Ensures(_ != null);
-            return _;
+            return this.Imports.Select(i => i.Value).ToList().GetEnumerator();
         }
         System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() {
-            var _ = this.GetEnumerator();
-
-            Contract.Ensures(_ != null);
-            return _;
+            Contract.Ensures(Contract.Result<System.Collections.IEnumerator>() != null);
+            return this.GetEnumerator();
         }
 
         #endregion
 
-        #region Runtime Diposal
+        #region Runtime Disposal
 
         protected override void Dispose(bool disposing) {
             try {
