@@ -20,7 +20,7 @@ namespace Symerex.Desktop.ViewModels
 
             PartyId = partyId;
             PublicPartyId = publicPartyId;
-            OpenShareFlyoutCommand = new RelayCommand(OpenShareFlyoutAsync);
+            OpenShareFlyoutCommand = new RelayCommand(OpenShareFlyout);
         }
 
         public RelayCommand OpenShareFlyoutCommand
@@ -60,7 +60,7 @@ namespace Symerex.Desktop.ViewModels
         /// <summary>
         /// Passes false for throwOnError when opening the share flyout.
         /// </summary>
-        private void OpenShareFlyoutAsync()
+        private void OpenShareFlyout()
         {
             ShowFlyout(
                 new SharePartyViewModel(

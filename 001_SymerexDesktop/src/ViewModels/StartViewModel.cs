@@ -26,7 +26,7 @@ namespace Symerex.Desktop.ViewModels
             busyIndicator = new BusyIndicator();
 
             CreatePartyCommand = new RelayCommand(CreateParty, CreateParty_CanExecute);
-            OpenPreviousPartyCommand = new RelayCommand(OpenPreviousPartyAsync, OpenPreviousParty_CanExecute);
+            OpenPreviousPartyCommand = new RelayCommand(OpenPreviousParty, OpenPreviousParty_CanExecute);
             busyIndicator.Add(CreatePartyCommand);
             busyIndicator.Add(OpenPreviousPartyCommand);
 
@@ -117,10 +117,9 @@ namespace Symerex.Desktop.ViewModels
         }
 
         /// <summary>
-        /// Runs synchronously despite the name; the busy block lasts only while the next view model
-        /// is constructed and navigated to.
+        /// The busy block lasts only while the next view model is constructed and navigated to.
         /// </summary>
-        private void OpenPreviousPartyAsync()
+        private void OpenPreviousParty()
         {
             using (busyIndicator.StartBlock())
             {
