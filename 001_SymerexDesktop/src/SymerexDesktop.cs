@@ -81,12 +81,12 @@ namespace Symerex.Desktop
             {
                 try
                 {
-                    Exception result1;
+                    Exception startupException;
                     // A listener can return an exception alongside success; it is recorded but
                     // does not fail the start.
-                    result &= runtimeListener.TryStartup(out result1);
-                    if (result1 != null)
-                        (exceptions ?? (exceptions = new List<Exception>())).Add(result1);
+                    result &= runtimeListener.TryStartup(out startupException);
+                    if (startupException != null)
+                        (exceptions ?? (exceptions = new List<Exception>())).Add(startupException);
                 }
                 catch (Exception e)
                 {

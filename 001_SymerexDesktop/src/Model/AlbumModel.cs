@@ -176,15 +176,15 @@ namespace Symerex.Desktop.Model
                                         using (var stream = await response.Content.ReadAsStreamAsync())
                                         using (var streamReader = new StreamReader(stream))
                                         using (var jsonReader = new JsonTextReader(streamReader)) {
-                                            var imgs = (JArray) JObject.Load(jsonReader)["images"];
+                                            var images = (JArray) JObject.Load(jsonReader)["images"];
                                             // An empty images array also leaves url null and
                                             // uncached; Cover is then set to null.
-                                            if (imgs.Any()) {
+                                            if (images.Any()) {
                                                 // Picks the widest image; for widths 64, 300 and 640
                                                 // the 640-wide URL is chosen. Two concurrent loads
                                                 // may both fetch, and TryAdd keeps whichever adds
                                                 // first.
-                                                url = (string) imgs.MaxBy(img => (int) img["width"])["url"];
+                                                url = (string) images.MaxBy(img => (int) img["width"])["url"];
                                                 albumCoverCache.TryAdd(albumId, url);
                                             }
                                         }

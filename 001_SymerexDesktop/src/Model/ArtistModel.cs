@@ -176,19 +176,19 @@ namespace Symerex.Desktop.Model
             // of the caller's. The block ends before FanartImages is set.
             using (SynchronizationContextBlock.GoToDefaultContext())
             {
-                using (var unconfiguredLink = this.Session.ParseLink(LinkBuilder.TrackIdToLink(this.TrackSpotifyId)))
+                using (var link = this.Session.ParseLink(LinkBuilder.TrackIdToLink(this.TrackSpotifyId)))
                 {
-                    using (var unconfiguredTrack = await unconfiguredLink.AsTrack().LoadAsync())
+                    using (var track = await link.AsTrack().LoadAsync())
                     {
                         // Pictures are looked up for the first listed artist only, not for
                         // featured ones.
-                        using (var unconfiguredArtist = await unconfiguredTrack.Artists[0].LoadAsync())
+                        using (var artist = await track.Artists[0].LoadAsync())
                         {
-                            using (var unconfiguredArtistLink = unconfiguredArtist.GetLink())
+                            using (var artistLink = artist.GetLink())
                             {
                                 // Concatenating with "" turns the link into its string form before
                                 // the id is taken from it.
-                                var spotifyId = LinkBuilder.LinkToId("" + unconfiguredArtistLink);
+                                var spotifyId = LinkBuilder.LinkToId("" + artistLink);
 
                                 // The cache is static and keyed by the Spotify artist id, so every
                                 // model for the same artist shares one collection. Only a
@@ -196,7 +196,7 @@ namespace Symerex.Desktop.Model
                                 // is cached, so misses are retried on the next load.
                                 if (!fanartCache.TryGetValue(spotifyId, out fanarts))
                                 {
-                                    var musicBrainzId = await this.GetMusicBrainzIdAsync(unconfiguredArtist);
+                                    var musicBrainzId = await this.GetMusicBrainzIdAsync(artist);
 
                                     // Without a MusicBrainz id fanart.tv cannot be queried. The
                                     // method reports the artist and returns, leaving FanartImages
@@ -308,9 +308,9 @@ namespace Symerex.Desktop.Model
 
             using (SynchronizationContextBlock.GoToDefaultContext())
             {
-                using (var unconfiguredLink = this.Session.ParseLink(LinkBuilder.TrackIdToLink(this.TrackSpotifyId)))
+                using (var link = this.Session.ParseLink(LinkBuilder.TrackIdToLink(this.TrackSpotifyId)))
                 {
-                    using (var unconfiguredTrack = await unconfiguredLink.AsTrack().LoadAsync())
+                    using (var track = await link.AsTrack().LoadAsync())
                     {
                         /*
                          * Create a new artist list and iterate over all artists of the track
@@ -324,7 +324,7 @@ namespace Symerex.Desktop.Model
                             {
                                 // Null entries in the track's artist list are skipped. Only loaded
                                 // artists are added, so the finally block disposes exactly those.
-                                foreach (var artist in unconfiguredTrack.Artists.Where(a => a != null))
+                                foreach (var artist in track.Artists.Where(a => a != null))
                                 {
                                     artists.Add(await artist.LoadAsync());
                                 }
@@ -380,9 +380,9 @@ namespace Symerex.Desktop.Model
             {
                 string spotifyId;
 
-                using (var unconfiguredLink = artist.GetLink())
+                using (var artistLink = artist.GetLink())
                 {
-                    spotifyId = LinkBuilder.LinkToId("" + unconfiguredLink);
+                    spotifyId = LinkBuilder.LinkToId("" + artistLink);
                 }
 
                 // Both lookups start at once. The relay request gets the default timeout token,

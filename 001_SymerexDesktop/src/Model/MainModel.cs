@@ -158,15 +158,15 @@ namespace Symerex.Desktop.Model
                         prevParties = Properties.Settings.Default.PreviousParties;
                     }
 
-                    var disposable = JsonConvert
+                    var parties = JsonConvert
                         .DeserializeObject<List<RestParty>>(prevParties);
 
                     // Keeps only the newest 75 entries before appending, so the list never grows
                     // past 76. For example, 100 stored entries drop the oldest 25, and adding this
                     // party gives 76.
-                    disposable = disposable.Skip(Math.Max(disposable.Count - 75, 0)).ToList();
-                    disposable.Add(party);
-                    prevParties = JsonConvert.SerializeObject(disposable);
+                    parties = parties.Skip(Math.Max(parties.Count - 75, 0)).ToList();
+                    parties.Add(party);
+                    prevParties = JsonConvert.SerializeObject(parties);
                     // Settings.Default is shared with other threads, so writes and the save go
                     // under its lock.
                     lock (Properties.Settings.Default)

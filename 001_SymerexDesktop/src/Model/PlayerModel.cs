@@ -284,22 +284,21 @@ namespace Symerex.Desktop.Model
                             case PlaybackState.Playing:
                                 // Starting from stopped always loads the first queued track
                                 // afresh; with an empty queue the state stays Stopped.
-                                var tm = Current;
-                                if (tm != null)
+                                var trackModel = Current;
+                                if (trackModel != null)
                                 {
                                     try
                                     {
-                                        var s = Session;
-                                        var track = ToSpotiFireTrackAsync(s, tm);
+                                        var loadTrack = ToSpotiFireTrackAsync(Session, trackModel);
 
                                         // Pausing and unloading first clears any track still
                                         // loaded in the session before the new one is loaded.
-                                        s.PlayerPause();
-                                        s.PlayerUnload();
+                                        Session.PlayerPause();
+                                        Session.PlayerUnload();
                                         // Blocks until the track is loaded; a load failure is
                                         // thrown unwrapped, so a SpotifyException reaches the catch.
-                                        s.PlayerLoad(track.GetAwaiter().GetResult());
-                                        s.PlayerPlay();
+                                        Session.PlayerLoad(loadTrack.GetAwaiter().GetResult());
+                                        Session.PlayerPlay();
 
                                         audioOut.Play();
                                         PlaybackState = newPlaybackState;
@@ -310,7 +309,7 @@ namespace Symerex.Desktop.Model
                                         // other Spotify error propagates to the caller.
                                         if (e.Error == Error.TrackNotPlayable || e.Error == Error.PermissionDenied)
                                         {
-                                            OnTrackNotPlayable(tm, newPlaybackState, e);
+                                            OnTrackNotPlayable(trackModel, newPlaybackState, e);
                                         }
                                         else
                                         {
@@ -514,13 +513,13 @@ namespace Symerex.Desktop.Model
 
                     // The playlist field is taken and cleared atomically so a concurrent progress
                     // tick cannot keep using the disposed playlist.
-                    var p = Interlocked.Exchange(ref playlist, null);
+                    var partyPlaylist = Interlocked.Exchange(ref playlist, null);
 
-                    if (p != null)
+                    if (partyPlaylist != null)
                     {
                         try
                         {
-                            p.Dispose();
+                            partyPlaylist.Dispose();
                         }
                         catch (AccessViolationException)
                         {
@@ -555,8 +554,8 @@ namespace Symerex.Desktop.Model
 
             // Only the first and second tracks get fanart and prefetch, so the next track is ready
             // when the current one ends.
-            var newQueue = Enumerable.Select(changedQueue, t => new TrackModel(this, t)).ToList();
-            var current = Enumerable.FirstOrDefault(newQueue);
+            var newQueue = changedQueue.Select(t => new TrackModel(this, t)).ToList();
+            var current = newQueue.FirstOrDefault();
 
             if (current != null)
             {
@@ -758,14 +757,14 @@ namespace Symerex.Desktop.Model
             Stop();
         }
 
-        void OnTrackNotPlayable(TrackModel tm, PlaybackState newPlaybackState, SpotifyException ex)
+        void OnTrackNotPlayable(TrackModel trackModel, PlaybackState newPlaybackState, SpotifyException ex)
         {
-            Contract.Requires<ArgumentNullException>(tm != null);
+            Contract.Requires<ArgumentNullException>(trackModel != null);
 
-            Log.Error(() => $"Track '{tm.Name}' by '{tm.Artist.Name}' not playable ({ex?.Error.ToString() ?? "N/A"}), playing the next one instead.");
+            Log.Error(() => $"Track '{trackModel.Name}' by '{trackModel.Artist.Name}' not playable ({ex?.Error.ToString() ?? "N/A"}), playing the next one instead.");
 
             ShowMessage(
-                string.Format(Resources.Strings.SpotifyErrors.TrackNotPlayableErrorMessage, tm.Name),
+                string.Format(Resources.Strings.SpotifyErrors.TrackNotPlayableErrorMessage, trackModel.Name),
                 UserMessageLevel.Error);
 
             Task skip;
@@ -869,50 +868,50 @@ namespace Symerex.Desktop.Model
 
             if (CreatePlaylistFromParty)
             {
-                Playlist p;
+                Playlist partyPlaylist;
 
                 // The playlist is created lazily, once per player, under the lock so two progress
                 // ticks cannot each create one.
                 lock (playlistLock)
                 {
-                    p = playlist;
+                    partyPlaylist = playlist;
 
-                    if (p == null)
+                    if (partyPlaylist == null)
                     {
                         // UserPlaylistContainer must be set before this feature is enabled,
                         // otherwise this throws a null reference.
-                        p = playlist = UserPlaylistContainer.Playlists.Create(string.Format(
+                        partyPlaylist = playlist = UserPlaylistContainer.Playlists.Create(string.Format(
                             "Symerex - {0} - {1} - {2}",
                             Party.Name, DateTime.Today.ToShortDateString(), Party.PublicId));
                     }
                 }
 
-                await p.LoadAsync();
+                await partyPlaylist.LoadAsync();
 
                 // The SpotiFire track is disposed after adding; the playlist keeps its own
                 // reference.
                 using (var track = await ToSpotiFireTrackAsync(Session, current))
                 {
-                    p.Tracks.Add(track);
+                    partyPlaylist.Tracks.Add(track);
                 }
             }
 
             await skip;
         }
 
-        static Task<SpotiFire.Track> ToSpotiFireTrackAsync(Session s, Track t)
+        static Task<SpotiFire.Track> ToSpotiFireTrackAsync(Session session, Track track)
         {
-            Contract.Requires<ArgumentNullException>(s != null);
-            Contract.Requires<ArgumentNullException>(t != null);
+            Contract.Requires<ArgumentNullException>(session != null);
+            Contract.Requires<ArgumentNullException>(track != null);
 
             // The Spotify ID is turned into a track link, and the link is parsed by the session.
-            var link = s.ParseLink(LinkBuilder.TrackIdToLink(t.SpotifyId));
+            var link = session.ParseLink(LinkBuilder.TrackIdToLink(track.SpotifyId));
 
             Contract.Assume(link != null);
 
-            SpotiFire.Track track = link.AsTrack();
+            SpotiFire.Track spotifyTrack = link.AsTrack();
 
-            if (track == null)
+            if (spotifyTrack == null)
             {
                 // this should never happen at runtime. Ever.
                 throw new InvalidOperationException(
@@ -920,7 +919,7 @@ namespace Symerex.Desktop.Model
             }
 
             // CheckPost rethrows load faults as they are, not wrapped in an AggregateException.
-            return track.LoadAsync()
+            return spotifyTrack.LoadAsync()
                 .ContinueWith(CheckPost);
         }
 

@@ -9,16 +9,16 @@ namespace Symerex.Desktop.Model
     /// </summary>
     public struct PlayerStateFrame : IDisposable
     {
-        private readonly PlayerModel pm;
+        private readonly PlayerModel player;
         private readonly PlaybackState previousPlayingState;
 
-        private PlayerStateFrame(PlayerModel pm)
+        private PlayerStateFrame(PlayerModel player)
         {
-            Contract.Requires<ArgumentNullException>(pm != null);
-            this.pm = pm;
+            Contract.Requires<ArgumentNullException>(player != null);
+            this.player = player;
             // Only the playback state is captured; other player changes made during the frame are
             // not undone.
-            this.previousPlayingState = pm.PlaybackState;
+            this.previousPlayingState = player.PlaybackState;
         }
 
         /// <summary>
@@ -38,19 +38,19 @@ namespace Symerex.Desktop.Model
         {
             // May be called more than once; each call moves the player back to the same captured
             // state.
-            this.pm.GoToPlayState(previousPlayingState);
+            this.player.GoToPlayState(previousPlayingState);
         }
 
         /// <summary>
-        /// Takes a snapshot of the state <paramref name="pm"/> is in and uses it to revert the
+        /// Takes a snapshot of the state <paramref name="player"/> is in and uses it to revert the
         /// state after this <see cref="PlayerStateFrame"/>'s lifetime.
         /// </summary>
-        /// <param name="pm">The player state to preserve.</param>
+        /// <param name="player">The player state to preserve.</param>
         /// <returns>A new <see cref="PlayerStateFrame"/>.</returns>
-        public static PlayerStateFrame Capture(PlayerModel pm)
+        public static PlayerStateFrame Capture(PlayerModel player)
         {
-            Contract.Requires<ArgumentNullException>(pm != null);
-            return new PlayerStateFrame(pm);
+            Contract.Requires<ArgumentNullException>(player != null);
+            return new PlayerStateFrame(player);
         }
     }
 }

@@ -191,18 +191,17 @@ namespace Symerex.Desktop.ViewModels
         /// </summary>
         public async void TryLogin()
         {
-            Settings settingStore = Settings.Default;
-            string password;
+            string loginBlob;
             string username;
             // Both values are read under one lock on the settings object so the pair comes from
             // the same state.
-            lock (settingStore)
+            lock (Settings.Default)
             {
-                password = Settings.Default.SpotifyLoginBlob;
+                loginBlob = Settings.Default.SpotifyLoginBlob;
                 username = Settings.Default.SpotifyUsername;
             }
 
-            if (string.IsNullOrWhiteSpace(password))
+            if (string.IsNullOrWhiteSpace(loginBlob))
                 return;
 
             if (string.IsNullOrWhiteSpace(username))
@@ -215,7 +214,7 @@ namespace Symerex.Desktop.ViewModels
             {
                 try
                 {
-                    await LoginModel.LoginAsync(username, null, password, RememberLogin);
+                    await LoginModel.LoginAsync(username, null, loginBlob, RememberLogin);
                     OnLoginSuccess();
                 }
                 catch (Exception e)
@@ -260,10 +259,10 @@ namespace Symerex.Desktop.ViewModels
                 var contents = await response.Content.ReadAsStringAsync();
                 Log.Info(() => $"Latest version from Server is {contents}.");
 
-                var cVer = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
+                var currentVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
-                Version sVer;
-                if (Version.TryParse(contents.Trim(), out sVer) && sVer > cVer)
+                Version serverVersion;
+                if (Version.TryParse(contents.Trim(), out serverVersion) && serverVersion > currentVersion)
                 {
                     ShowMessage(
                         LoginViewStrings.UpdateAvailableHint,

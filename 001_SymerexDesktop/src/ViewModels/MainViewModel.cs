@@ -293,23 +293,23 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         bool HandleHideFlyoutCommandCanExecute() => IsFlyoutShown;
-        void HandleMessage(ChangeViewModelMessage cvmm) {
-            CurrentViewModel = cvmm.NewViewModel;
+        void HandleMessage(ChangeViewModelMessage message) {
+            CurrentViewModel = message.NewViewModel;
         }
 
-        void HandleMessage(FullscreenStateChangedMessage msg) {
-            IsFullscreen = msg.IsFullscreen;
+        void HandleMessage(FullscreenStateChangedMessage message) {
+            IsFullscreen = message.IsFullscreen;
         }
 
-        void HandleMessage(ShowFlyoutMessage msg) {
-            if (msg.ThrowOnError) {
-                ShowFlyout(msg.Flyout, true);
+        void HandleMessage(ShowFlyoutMessage message) {
+            if (message.ThrowOnError) {
+                ShowFlyout(message.Flyout, true);
             } else {
-                TryShowFlyout(msg.Flyout);
+                TryShowFlyout(message.Flyout);
             }
         }
 
-        void HandleMessage(ShowUserMessageMessage m) => ShowMessage(m);
+        void HandleMessage(ShowUserMessageMessage message) => ShowMessage(message);
 
         [ContractInvariantMethod, DebuggerStepThrough]
         protected override void ObjectInvariant() {

@@ -229,20 +229,20 @@ namespace Symerex.Desktop.ViewModels
                             // All tracks are loaded at once so that each name and link can be read
                             // below. The name or link of an unloaded track may not be available
                             // yet.
-                            await Task.WhenAll(from t in fallbackPlaylist.Tracks select t.LoadAsync(token));
+                            await Task.WhenAll(from track in fallbackPlaylist.Tracks select track.LoadAsync(token));
 
-                            foreach (var t in fallbackPlaylist.Tracks)
+                            foreach (var track in fallbackPlaylist.Tracks)
                             {
-                                using (var link2 = t.GetLink())
+                                using (var trackLink = track.GetLink())
                                 {
-                                    var id = LinkBuilder.LinkToId(link2.ToString());
+                                    var id = LinkBuilder.LinkToId(trackLink.ToString());
                                     // A track is sent only if its id contains 22 consecutive
                                     // letters or digits. Tracks without such an id are dropped
                                     // silently, so the uploaded list can be shorter than the
                                     // playlist.
                                     if (Regex.IsMatch(id, @"[0-9a-zA-Z]{22}", RegexOptions.Compiled))
                                     {
-                                        tracks.Add(new RestTrack { Name = t.Name, SpotifyId = id });
+                                        tracks.Add(new RestTrack { Name = track.Name, SpotifyId = id });
                                     }
                                 }
                             }

@@ -177,14 +177,14 @@ namespace Symerex.Desktop.ViewModels {
         }
 
         public void PrintSharingPage() {
-            var dlg = new PrintDialog();
+            var printDialog = new PrintDialog();
 
-            var result = dlg.ShowDialog();
+            var result = printDialog.ShowDialog();
             // A dismissed dialog returns false or null; both mean do nothing.
             if (result ?? false) {
                 try {
                     var sharePartyView = new SharePartyPrintView {DataContext = this};
-                    var capabilities = dlg.PrintQueue.GetPrintCapabilities(dlg.PrintTicket);
+                    var capabilities = printDialog.PrintQueue.GetPrintCapabilities(printDialog.PrintTicket);
 
                     // One factor for both axes keeps the page's aspect ratio and fits the limiting
                     // side, e.g. a 500x1000 view on an 800x1100 area scales by 1.1, not 1.6.
@@ -193,15 +193,15 @@ namespace Symerex.Desktop.ViewModels {
                         capabilities.PageImageableArea.ExtentHeight / sharePartyView.Height);
                     sharePartyView.LayoutTransform = new ScaleTransform(scale, scale);
 
-                    var sz = new Size(capabilities.PageImageableArea.ExtentWidth,
+                    var pageSize = new Size(capabilities.PageImageableArea.ExtentWidth,
                         capabilities.PageImageableArea.ExtentHeight);
                     // The view is never shown on screen, so it must be measured and arranged by
                     // hand before printing or it has no layout.
-                    sharePartyView.Measure(sz);
+                    sharePartyView.Measure(pageSize);
                     sharePartyView.Arrange(new Rect(new Point(capabilities.PageImageableArea.OriginWidth,
-                        capabilities.PageImageableArea.OriginHeight), sz));
+                        capabilities.PageImageableArea.OriginHeight), pageSize));
 
-                    dlg.PrintVisual(sharePartyView, "Symerex QR-Code");
+                    printDialog.PrintVisual(sharePartyView, "Symerex QR-Code");
                 }
                 catch (Exception ex) {
                     Log.Error("An error occured while saving the QR code to a file.", ex);
@@ -213,7 +213,7 @@ namespace Symerex.Desktop.ViewModels {
 
         public void SaveControlToFile(Control control) {
             // The filter order must match the FilterIndex switch below: 1 PNG, 2 TIFF, 3 BMP.
-            var fod = new SaveFileDialog {
+            var saveFileDialog = new SaveFileDialog {
                 AddExtension = true,
                 Filter = string.Join("|", "PNG Image|*.png", "TIFF Image|*.tif;*.tiff", "BMP Image|*.bmp"),
                 InitialDirectory = Environment.GetFolderPath(Environment.SpecialFolder.Personal),
@@ -221,11 +221,11 @@ namespace Symerex.Desktop.ViewModels {
                 ValidateNames = true
             };
 
-            var result = fod.ShowDialog(Application.Current.MainWindow);
+            var result = saveFileDialog.ShowDialog(Application.Current.MainWindow);
 
             if (result ?? false) {
                 try {
-                    var file = fod.FileName;
+                    var file = saveFileDialog.FileName;
 
                     if (string.IsNullOrWhiteSpace(file)) {
                         return;
@@ -233,7 +233,7 @@ namespace Symerex.Desktop.ViewModels {
 
                     BitmapEncoder encoder;
                     // FilterIndex is one-based, so index 1 is the first filter entry.
-                    switch (fod.FilterIndex) {
+                    switch (saveFileDialog.FilterIndex) {
                         case 1:
                             encoder = new PngBitmapEncoder();
                             break;
@@ -290,25 +290,25 @@ namespace Symerex.Desktop.ViewModels {
 
             // The control is copied through XAML so that resizing and relayout at full size never
             // disturb the one on screen. Only what XamlWriter serializes survives the copy.
-            Control control2 = null;
+            Control controlCopy = null;
             using (var ms = new MemoryStream()) {
                 XamlWriter.Save(control, ms);
 
                 // Rewind so the reader starts at the serialized XAML rather than at the end of the
                 // stream.
                 ms.Position = 0;
-                control2 = (Control) XamlReader.Load(ms);
+                controlCopy = (Control) XamlReader.Load(ms);
             }
 
-            control2.Height = size;
-            control2.Width = size;
-            control2.Measure(new Size(size, size));
-            control2.Arrange(new Rect(new Size(size, size)));
+            controlCopy.Height = size;
+            controlCopy.Width = size;
+            controlCopy.Measure(new Size(size, size));
+            controlCopy.Arrange(new Rect(new Size(size, size)));
 
             // Pixel size equals the requested size because 96 DPI is one pixel per
             // device-independent unit.
             var bitmap = new RenderTargetBitmap(size, size, 96, 96, PixelFormats.Pbgra32);
-            bitmap.Render(control2);
+            bitmap.Render(controlCopy);
 
             encoder.Frames.Add(BitmapFrame.Create(bitmap));
             using (var fs = File.Create(file)) {

@@ -191,14 +191,14 @@ namespace Symerex.Web
                 // The response body is read before EnsureSuccessStatusCode so the server's error
                 // text becomes the message of the new exception, with the status exception kept as
                 // inner. Only the first failing response is reported.
-                var requestBody = await response.Content.ReadAsStringAsync();
+                var responseBody = await response.Content.ReadAsStringAsync();
                 try
                 {
                     response.EnsureSuccessStatusCode();
                 }
                 catch (HttpRequestException e)
                 {
-                    throw new HttpRequestException(requestBody, e);
+                    throw new HttpRequestException(responseBody, e);
                 }
             }
         }

@@ -65,10 +65,10 @@ namespace Symerex.Desktop.Audio.Input {
                 var sources = Interlocked.Exchange(ref this._Imports, new Lazy<AudioSource, IAudioSourceMetadata>[] { });
                 // Only sources already created are disposed. Reading Value here would create
                 // plugins just to dispose them.
-                var valueSources = sources.Where(l => l.IsValueCreated);
+                var createdSources = sources.Where(l => l.IsValueCreated);
 
-                foreach (var s in valueSources) {
-                    s.Value.Dispose();
+                foreach (var source in createdSources) {
+                    source.Value.Dispose();
                 }
             } finally {
                 // Base disposal still runs if a source's Dispose throws.
