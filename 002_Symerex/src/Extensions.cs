@@ -123,10 +123,10 @@ namespace Symerex
             }
             catch (SocketException e)
             {
-                // Only native code 10035 still counts as connected. Every other SocketException
-                // propagates, and IsConnected turns it into false. Other exception types escape
-                // both methods.
-                if (e.NativeErrorCode != 10035)
+                // Only WouldBlock (native code 10035) still counts as connected. Every other
+                // SocketException propagates, and IsConnected turns it into false. Other exception
+                // types escape both methods.
+                if (e.NativeErrorCode != (int) SocketError.WouldBlock)
                     throw;
             }
             finally
