@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 
 namespace Symerex
 {
-    public partial class AsyncTimer : IDisposable
+    public class AsyncTimer : IDisposable
     {
         #region Constructors
 
@@ -179,6 +179,7 @@ namespace Symerex
                 await Task.Delay(Period, cancelCt).ConfigureAwait(false);
             } while (true);
         }
+
+        #endregion
     }
-    #endregion
 }

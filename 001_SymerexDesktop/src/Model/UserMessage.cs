@@ -4,7 +4,7 @@ using Symerex.Core;
 
 namespace Symerex.Desktop.Model
 {
-    public partial class UserMessage : ObservableObject, ICloneable, IEquatable<UserMessage>
+    public class UserMessage : ObservableObject, ICloneable, IEquatable<UserMessage>
     {
         /// <summary>
         /// A message without a duration is shown for this long.

@@ -2,8 +2,6 @@ namespace Symerex.Desktop.ViewModels {
 
     using System;
 
-    #region Symerex.Web.ViewModels.SocialNetwork
-
     /// <summary>
     /// Each value is its own bit, so networks can be combined. None means no bit is set.
     /// </summary>
@@ -15,7 +13,5 @@ namespace Symerex.Desktop.ViewModels {
         Twitter = 4,
         VKontakte = 8,
     }
-
-    #endregion
 
 }

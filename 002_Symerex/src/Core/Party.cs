@@ -12,7 +12,7 @@ namespace Symerex.Core
     /// <summary>
     /// Represents a Symerex party.
     /// </summary>
-    public partial class Party : ObservableObject, IDisposable
+    public class Party : ObservableObject, IDisposable
     {
         /// <summary>
         /// All overloads that take no api parameter share this one static instance.

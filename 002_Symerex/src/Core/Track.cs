@@ -7,7 +7,7 @@ namespace Symerex.Core {
     /// <summary>
     ///     Track containing information about the name and votes.
     /// </summary>
-    public partial class Track : ObservableObject, ICloneable, IEquatable<Track> {
+    public class Track : ObservableObject, ICloneable, IEquatable<Track> {
         DateTime _DateAdded;
         DateTime _DatePlayed;
         bool _IsFromFallbackPlaylist;

@@ -64,7 +64,7 @@ namespace Symerex.Web
 
         public static Task<T> ReadAsJson<T>([NotNull] this Task<HttpResponseMessage> messageTask)
         {
-            if (messageTask == null) throw new System.ArgumentNullException(nameof(messageTask));
+            if (messageTask == null) throw new ArgumentNullException(nameof(messageTask));
             return ReadAsJson<T>(messageTask, defaultSettings);
         }
 
@@ -72,7 +72,7 @@ namespace Symerex.Web
             [NotNull] this Task<HttpResponseMessage> messageTask,
             [NotNull] JsonSerializerSettings settings)
         {
-            if (messageTask == null) throw new System.ArgumentNullException(nameof(messageTask));
+            if (messageTask == null) throw new ArgumentNullException(nameof(messageTask));
             if (settings == null) throw new ArgumentNullException(nameof(settings));
 
             return ReadAsJson<T>(messageTask, settings, Encoding.UTF8);
@@ -83,7 +83,7 @@ namespace Symerex.Web
             [NotNull] JsonSerializerSettings settings,
             [NotNull] Encoding encoding)
         {
-            if (messageTask == null) throw new System.ArgumentNullException(nameof(messageTask));
+            if (messageTask == null) throw new ArgumentNullException(nameof(messageTask));
             if (settings == null) throw new ArgumentNullException(nameof(settings));
             if (encoding == null) throw new ArgumentNullException(nameof(encoding));
 

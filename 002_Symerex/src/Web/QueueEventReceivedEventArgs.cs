@@ -16,7 +16,7 @@ namespace Symerex.Web
         }
     }
 
-    public partial class ChangeVolumeQueueEventReceivedArgs : QueueEventReceivedEventArgs
+    public class ChangeVolumeQueueEventReceivedArgs : QueueEventReceivedEventArgs
     {
         private double _Volume;
 
