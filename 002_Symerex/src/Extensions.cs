@@ -10,7 +10,7 @@ namespace Symerex
 {
     public static class Extensions
     {
-        private static readonly byte[] EmptyArray = new byte[1];
+        private static readonly byte[] ProbeBuffer = new byte[1];
 
         /// <summary>
         /// Unix conversions subtract this UTC value without looking at the argument's Kind. A local
@@ -119,7 +119,7 @@ namespace Symerex
                 socket.Blocking = false;
                 // A zero-byte non-blocking send checks the connection without putting any data on
                 // the wire.
-                socket.Send(EmptyArray, 0, SocketFlags.None);
+                socket.Send(ProbeBuffer, 0, SocketFlags.None);
             }
             catch (SocketException e)
             {

@@ -17,9 +17,7 @@ namespace Symerex.Desktop.Converters
             }
             else if(value is bool?)
             {
-                bool? nullableReturnValue = (bool?)value;
-
-                returnValue = nullableReturnValue == true;
+                returnValue = (bool?)value == true;
             }
             else
             { 

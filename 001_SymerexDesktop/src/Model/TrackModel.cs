@@ -219,7 +219,7 @@ namespace Symerex.Desktop.Model
             }
         }
 
-        GalaSoft.MvvmLight.CommandWpf.RelayCommand _RemoveCommand;
+        RelayCommand _RemoveCommand;
 
         public RelayCommand RemoveCommand
         {
@@ -237,7 +237,7 @@ namespace Symerex.Desktop.Model
             }
         }
 
-        GalaSoft.MvvmLight.CommandWpf.RelayCommand _RemoveAndAddToBlacklistCommand;
+        RelayCommand _RemoveAndAddToBlacklistCommand;
 
         public RelayCommand RemoveAndAddToBlacklistCommand
         {

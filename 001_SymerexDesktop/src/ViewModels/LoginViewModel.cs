@@ -42,8 +42,8 @@ namespace Symerex.Desktop.ViewModels
             LoginModel = mainModel.LoginModel;
 
             LoginCommand = new RelayCommand<PasswordBox>(
-                _LoginCommand_ExecuteFromPasswordBox,
-                _LoginCommand_CanExecuteFromPasswordBox);
+                ExecuteLoginCommand,
+                CanExecuteLoginCommand);
             CreateSpotifyAccountCommand = new RelayCommand(OpenCreateSpotifyAccountWebsite);
             busyIndicator.OnBusyChanged += (s, isBusy) => RaiseLoginCanExecuteChanged(isBusy);
             busyIndicator.OnBusyChanged += (s, isBusy) => RaiseCreateSpotifyAccountCanExecuteChanged(isBusy);
@@ -295,18 +295,18 @@ namespace Symerex.Desktop.ViewModels
         /// <summary>
         /// The returned task is not awaited; LoginAsync handles its own exceptions.
         /// </summary>
-        private void _LoginCommand_ExecuteFromPasswordBox(PasswordBox pwBox)
+        private void ExecuteLoginCommand(PasswordBox passwordBox)
         {
-            LoginAsync(pwBox.Password);
+            LoginAsync(passwordBox.Password);
         }
 
         /// <summary>
         /// The length of SecurePassword is checked, so the plain password text is not read just to
         /// test for emptiness.
         /// </summary>
-        private bool _LoginCommand_CanExecuteFromPasswordBox(PasswordBox pwBox)
+        private bool CanExecuteLoginCommand(PasswordBox passwordBox)
         {
-            return this.busyIndicator.IsBusy == false && pwBox.SecurePassword.Length > 0;
+            return this.busyIndicator.IsBusy == false && passwordBox.SecurePassword.Length > 0;
         }
 
         [ContractInvariantMethod]

@@ -18,7 +18,7 @@ namespace Symerex.Desktop.ViewModels
     {
         private int isDisposed;
         private readonly string previousPartyName;
-        private readonly bool previousDoCreateFallbackPlaylistFromParty;
+        private readonly bool previousDoCreatePlaylistFromParty;
         private readonly Symerex.Core.Playlist previousFallbackPlaylist;
         private bool _DoLogout;
         private bool _DoCreatePlaylistFromHistory;
@@ -38,7 +38,7 @@ namespace Symerex.Desktop.ViewModels
 
             this.Player = player;
             this.previousPartyName = player.Party.Name;
-            this.previousDoCreateFallbackPlaylistFromParty = player.CreatePlaylistFromParty;
+            this.previousDoCreatePlaylistFromParty = player.CreatePlaylistFromParty;
             this.previousFallbackPlaylist = player.Party.FallbackPlaylist;
             this.DoCreatePlaylistFromHistory = player.CreatePlaylistFromParty;
 
