@@ -368,11 +368,11 @@ namespace Symerex.Core
             Contract.Requires<ArgumentNullException>(api != null);
             token.ThrowIfCancellationRequested();
 
-            var result = await api.GetPartyAsync(publicPartyId, token).ConfigureAwait(false);
+            var restParty = await api.GetPartyAsync(publicPartyId, token).ConfigureAwait(false);
             // The queue is opened with the Id from the server's result, not with the public id
             // passed in.
-            var queue = await TrackQueue.OpenReadOnlyAsync(result.Id, api, token).ConfigureAwait(false);
-            return new Party(api, result, queue, true);
+            var queue = await TrackQueue.OpenReadOnlyAsync(restParty.Id, api, token).ConfigureAwait(false);
+            return new Party(api, restParty, queue, true);
         }
 
         /// <summary>
